@@ -16,6 +16,21 @@ public partial class UnlockPage : ContentPage
         return Application.Current!.Resources[key];
     }
 
+#nullable disable
+    private ScrollView svForm;
+    private Button btBack, btGenerate, btSubmit, btHello, btTypePassword, btChangeFolder, btCancel, btOpenFile;
+    private Border bdLogo, pnGenerator;
+    private HorizontalStackLayout pnSteps;
+    private BoxView bxStep2;
+    private Label lbTitle, lbText, lbFolder, lbPassword, lbHint, lbStrength, lbRepeat, lbCopied, lbRemember, lbError, lbNote;
+    private Grid pnInMemory, pnRemember;
+    private Entry edPassword, edRepeat, edHint, edGenerated;
+    private VerticalStackLayout pnFolder, pnStrength, pnRepeat, pnHint;
+    private ProgressBar pbStrength;
+    private CheckBox cbRemember;
+    private ActivityIndicator aiBusy;
+#nullable restore
+
     private void InitializeComponent()
     {
         var root = new Grid
@@ -140,13 +155,27 @@ public partial class UnlockPage : ContentPage
         form.Children.Add(pnInMemory);
 
         // Destination folder
+        pnFolder = new VerticalStackLayout { Spacing = 4 };
         lbFolder = new Label
         {
             FontSize = 12,
             LineBreakMode = LineBreakMode.MiddleTruncation,
         };
         lbFolder.SetValue(Label.TextColorProperty, FindStaticResource("TextMuted"));
-        form.Children.Add(lbFolder);
+        pnFolder.Children.Add(lbFolder);
+
+        btChangeFolder = new Button
+        {
+            Text = AppResources.Library_ChangeFolder,
+            HorizontalOptions = LayoutOptions.Start,
+            BackgroundColor = Colors.Transparent,
+            BorderWidth = 0,
+            Padding = new Thickness(0),
+        };
+        btChangeFolder.Clicked += ChangeFolder_Clicked;
+        btChangeFolder.SetValue(Button.TextColorProperty, FindStaticResource("Primary"));
+        pnFolder.Children.Add(btChangeFolder);
+        form.Children.Add(pnFolder);
 
         // Password
         lbPassword = new Label
@@ -404,18 +433,6 @@ public partial class UnlockPage : ContentPage
         };
         aiBusy.SetValue(ActivityIndicator.ColorProperty, FindStaticResource("Primary"));
         form.Children.Add(aiBusy);
-
-        btChangeFolder = new Button
-        {
-            Text = AppResources.Library_ChangeFolder,
-            HorizontalOptions = LayoutOptions.Start,
-            BackgroundColor = Colors.Transparent,
-            BorderWidth = 0,
-            Padding = new Thickness(0),
-        };
-        btChangeFolder.Clicked += ChangeFolder_Clicked;
-        btChangeFolder.SetValue(Button.TextColorProperty, FindStaticResource("Primary"));
-        form.Children.Add(btChangeFolder);
 
         btCancel = new Button
         {

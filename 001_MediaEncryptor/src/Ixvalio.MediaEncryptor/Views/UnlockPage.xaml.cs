@@ -1,5 +1,4 @@
 using Ixvalio.MediaEncryptor.Core;
-using Ixvalio.MediaEncryptor.Services;
 
 namespace Ixvalio.MediaEncryptor;
 
@@ -42,6 +41,7 @@ public partial class UnlockPage : ContentPage
 
         internal void ShowFailure(object sender, EventArgs e)
         {
+            this.owner.context.page.Appearing -= this.owner.once;
             this.owner.context.page.ShowError(this.ex.Message);
             this.owner.context.page.btSubmit.IsEnabled = false;
         }

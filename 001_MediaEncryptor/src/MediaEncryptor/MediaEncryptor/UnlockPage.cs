@@ -1,5 +1,5 @@
 using Ixvalio.MediaEncryptor.Core;
-using Ixvalio.MediaEncryptor.Resources;
+using Strings = Ixvalio.MediaEncryptor.Resources.Strings;
 
 namespace Ixvalio.MediaEncryptor;
 
@@ -26,13 +26,31 @@ public partial class UnlockPage : ContentPage
     {
         InitializeComponent();
 
+        var context = new PageContext { page = this };
+        Loaded += context.FocusPassword;
+        svForm.SizeChanged += context.ScrollAfterLayout;
+        edPassword.Focused += context.ScrollAfterFocus;
+        edRepeat.Focused += context.ScrollAfterFocus;
+
         _folder = folder ?? LibraryFolder.Get();
         _hadFiles = hadFiles;
         _firstRun = firstRun;
         _second = second;
         _back = back;
-        _steps = firstRun;
         _unlistable = Unlistable.Contains(_folder);
+        // Библиотеки в папке нет — это первый запуск, её создают. Папку,
+        // которую не перечислить, не проверяют.
+        try
+        {
+            _hadFiles &= _unlistable || LibraryFolder.HasFiles(_folder);
+            _firstRun |= !_unlistable && !LibraryFolder.HasLibrary(_folder);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            var error = new ErrorContext { ex = ex, owner = new OnceContext { context = context } };
+            Appearing += error.owner.once = error.ShowFailure;
+        }
+        _steps = _firstRun;
 
         if (_second) btCancel.Text = _unlistable
             ? Strings.AppResources.Unlock_ShowNames
@@ -40,7 +58,20 @@ public partial class UnlockPage : ContentPage
 
         bdLogo.IsVisible = !_steps;
         pnSteps.IsVisible = _steps;
+        pnRepeat.IsVisible = btGenerate.IsVisible = _firstRun;
+        pnHint.IsVisible = !_second;
         if (_steps) ShowStep(false);
+
+        if (!_firstRun)
+        {
+            lbTitle.Text = Strings.AppResources.Unlock_Title;
+            lbText.Text = Strings.AppResources.Unlock_Text;
+            lbHint.Text = LibraryFolder.ReadHint(_folder) is { } hint
+                ? string.Format(Strings.AppResources.Unlock_Hint, hint)
+                : null;
+            lbHint.IsVisible = lbHint.Text != null;
+        }
+        (btHello.Text, lbRemember.Text) = BiometricUnlock.Labels();
 
         if (!_steps) btSubmit.Text = _firstRun
             ? Strings.AppResources.Unlock_Create
@@ -57,7 +88,7 @@ public partial class UnlockPage : ContentPage
         btChangeFolder.IsVisible = _firstRun || _unlistable;
 
         lbFolder.Text = LibraryFolder.NameOf(_folder);
-        pnFolder.IsVisible = _firstRun;
+        pnFolder.IsVisible = _firstRun || _unlistable;
 
         lbError.Text = !_firstRun && _hadFiles && _unlistable
             ? Strings.AppResources.Unlock_Empty
@@ -136,10 +167,10 @@ public partial class UnlockPage : ContentPage
 
         // Для второй библиотеки вердикт не выносят.
         var verdict = _second
-            ? UnlockVerdict.Matched
+            ? UnlockVerdict.Open
             : MediaLibrary.Judge(items, fallen, _hadFiles);
 
-        if (verdict == UnlockVerdict.Foreign || (verdict != UnlockVerdict.Matched && _firstRun))
+        if (verdict == UnlockVerdict.Emptied || (verdict != UnlockVerdict.Open && _firstRun))
         {
             // Чужая библиотека или неудача при создании — всё заново,
             // на новой странице.
@@ -149,15 +180,15 @@ public partial class UnlockPage : ContentPage
         }
 
         // Неверный пароль, набранный вручную, записывают в журнал входов.
-        if (verdict == UnlockVerdict.Wrong && !viaHello && !_firstRun)
+        if (verdict == UnlockVerdict.WrongPassword && !viaHello && !_firstRun)
             LoginJournal.Record(_folder);
 
-        if (verdict != UnlockVerdict.Matched && viaHello)
+        if (verdict != UnlockVerdict.Open && viaHello)
             edPassword.Text = string.Empty;
 
         // Сохранённый для отпечатка пароль не подошёл — его забывают и
         // дают ввести пароль вручную.
-        if (verdict == UnlockVerdict.Wrong && viaHello)
+        if (verdict == UnlockVerdict.WrongPassword && viaHello)
         {
             BiometricUnlock.Forget(_folder);
             btHello.IsVisible = false;
@@ -165,14 +196,14 @@ public partial class UnlockPage : ContentPage
             ShowPassword(true);
         }
 
-        if (verdict != UnlockVerdict.Matched)
+        if (verdict != UnlockVerdict.Open)
         {
             password.Dispose();
             SetBusy(false);
             string message;
             switch (verdict)
             {
-                case UnlockVerdict.Wrong:
+                case UnlockVerdict.WrongPassword:
                     message = Strings.AppResources.Unlock_Wrong; break;
                 case UnlockVerdict.Untied:
                     message = Strings.AppResources.Unlock_Untied; break;
@@ -373,6 +404,7 @@ public partial class UnlockPage : ContentPage
         if (picked == null) return;
 
         LibraryFolder.Set(picked);
+        _back?.ForgetPassword();
         Window.Page = new UnlockPage(null, false);
     }
 
