@@ -22,6 +22,16 @@ public partial class OpenFilePage : ContentPage
     private readonly string _path;
     private LibraryPassword? _password;
 
+    public OpenFilePage(string path)
+    {
+        InitializeComponent();
+        _path = path;
+        lbFile.Text = Path.GetFileName(path);
+        var hint = MediaFileEncryptor.ReadHint(path);
+        lbHint.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, AppResources.Unlock_Hint, hint);
+        lbHint.IsVisible = hint != null;
+    }
+
     /// <summary>Picks a .lenc file and shows this page for it.</summary>
     public static async Task PickAsync(INavigation navigation)
     {

@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Linq;
 using Ixvalio.MediaEncryptor.Core;
-using Ixvalio.MediaEncryptor.Helpers;
 using Ixvalio.MediaEncryptor.Resources.Strings;
+using Microsoft.Maui.Controls.Shapes;
 
 namespace Ixvalio.MediaEncryptor;
 
