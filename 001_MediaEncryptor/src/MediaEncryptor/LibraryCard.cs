@@ -8,10 +8,10 @@ namespace Ixvalio.MediaEncryptor;
 /// <summary>
 /// 媒体库里的一张卡片。
 /// </summary>
-public sealed class LibraryCard : INotifyPropertyChanged
+public sealed class LibraryCard : INotifyPropertyChanged, IDisposable
 {
     readonly bool _expired;
-    readonly ImageSource[] _frames;
+    ImageSource[] _frames;
     int _frame;
     bool _selected;
 
@@ -87,6 +87,18 @@ public sealed class LibraryCard : INotifyPropertyChanged
         if (_frames.Length == 0 || index == _frame)
             return;
         _frame = index;
+        PropertyChanged?.Invoke(this, new(nameof(Thumbnail)));
+    }
+
+    /// <summary>
+    /// 放掉卡片拿着的帧和缩略图。
+    /// </summary>
+    public void Dispose()
+    {
+        if (_frames.Length == 0)
+            return;
+        _frames = [];
+        _frame = 0;
         PropertyChanged?.Invoke(this, new(nameof(Thumbnail)));
     }
     public string Glyph => _expired ? "⌛" : Kind switch

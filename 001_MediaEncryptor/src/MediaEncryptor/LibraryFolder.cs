@@ -80,6 +80,15 @@ public static class LibraryFolder
         }
     }
 
+    /// <summary>
+    /// 给用户看的文件夹名：最后一级的名字；盘的根目录没有名字，就是整个路径。
+    /// </summary>
+    public static string NameOf(string folder)
+    {
+        var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
+        return name.Length > 0 ? name : folder;
+    }
+
     public static void WriteHint(string folder, string? hint)
         => File.WriteAllText(Path.Combine(folder, HintFile), hint?.Trim() ?? string.Empty);
 
