@@ -50,7 +50,7 @@ public static class MediaFileEncryptor
         IProgress<double>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        MediaInfo info = new(name, DateTimeOffset.UtcNow, details.Duration, details.Thumbnails)
+        MediaInfo info = new(name, DateTimeOffset.UtcNow, details.Duration, details.Thumbnails ?? [])
         {
             HasAudio = details.HasAudio,
             HasVideo = details.HasVideo,
