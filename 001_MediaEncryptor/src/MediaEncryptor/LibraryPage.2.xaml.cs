@@ -38,7 +38,7 @@ public partial class LibraryPage : ContentPage
         if (choice == AppResources.Library_Decrypt)
             Decrypt_Clicked(standIn, e);
         else if (choice == AppResources.Library_Share)
-            Share_Clicked(standIn, e);
+            OnSharedQr(standIn, e);
         else if (choice == AppResources.Library_MoveToAlbum)
             MoveToAlbum_Clicked(standIn, e);
         else if (choice == AppResources.Library_Delete)
@@ -125,13 +125,33 @@ public partial class LibraryPage : ContentPage
                 dropped.Add(item.Path);
         }
 
+        await AddFilesAsync(dropped);
+    }
+
+    /// <summary>
+    /// Files and folders dropped on the library: folders are opened, the library's own files are
+    /// imported, the rest encrypted, and what was written goes into the open album.
+    /// </summary>
+    async Task AddFilesAsync(IEnumerable<string> dropped)
+    {
+        if (Busy)
+            return;
+
+        var album = _album;
         var files = new List<string>();
+        var encrypted = new List<string>();
+        var written = new List<string>();
+        IsCopying = true;
+        SetBusy(true);
         try
         {
             var subfolders = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
             files.AddRange(dropped.SelectMany<string, string>(path => Directory.Exists(path)
-                ? Directory.EnumerateFiles(path, "*", subfolders).Where(MediaInfo.IsKnownMedia).Order()
+                ? Directory.EnumerateFiles(path, "*", subfolders).Where(file => MediaInfo.IsKnownMedia(file) || IsLenc(file)).Order()
                 : new[] { path }));
+            encrypted.AddRange(await Task.Run(() => files.Where(file => IsLenc(file) && IsIxvalio(file)).ToList()));
+            if (encrypted.Count > 0)
+                await ImportAsync(encrypted, written);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -139,8 +159,42 @@ public partial class LibraryPage : ContentPage
             ShowStatus(ex.Message);
             return;
         }
+        finally
+        {
+            SetBusy(false);
+            IsCopying = false;
+        }
 
-        await EncryptFilesAsync(files);
+        await MoveIntoAlbumAsync(album, written);
+        await EncryptFilesAsync(files.Except(encrypted).ToList());
+    }
+
+    static bool IsLenc(string path) => Path.GetExtension(path).Equals(".lenc", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Encrypts files into the library on the encrypt page, then puts them in the open album.</summary>
+    async Task EncryptFilesAsync(List<string> files)
+    {
+        if (Busy || files.Count == 0 || Window?.Page != this)
+            return;
+
+        var album = _album;
+        var page = new EncryptPage(_folder, _password, files);
+        _importing = true;
+        SetBusy(true);
+        try
+        {
+            await Navigation.PushModalAsync(page);
+            await page.Finished;
+        }
+        finally
+        {
+            SetBusy(false);
+            _importing = false;
+        }
+        if (page.Abandoned || Window?.Page != this)
+            return;
+        await RescanAsync();
+        await MoveIntoAlbumAsync(album, page.Written);
     }
 
     sealed class BindableObjectStandIn : BindableObject

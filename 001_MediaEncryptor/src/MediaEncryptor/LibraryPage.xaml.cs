@@ -86,6 +86,7 @@ public partial class LibraryPage : ContentPage
       IReadOnlyList<DateTimeOffset> missed = null)
     {
       InitializeComponent();
+      Resources["PhoneTile"] = cvCards.ItemTemplate = CreateLibraryCardTemplate();
       if (_phone) LayOutForPhone();
       if (missed is { Count: > 0 })
       {
@@ -105,15 +106,17 @@ public partial class LibraryPage : ContentPage
       pkSort.SelectedIndex = 0;
       lbSavedTo.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, AppResources.Empty_SavedTo, folder);
       lbDropHint.IsVisible = btChangeFolderEmpty.IsVisible = pnFolder.IsVisible = lbSavedTo.IsVisible = LibraryFolder.IsDesktop;
+      ShowFree();
       SetItems(items);
       _ = LoadIndexAsync();
       PageKeys.OnKey(this, KeyAction.Boss, () => { OpenBossAppAsync(); });
       PageKeys.OnEscape(this, () => { HidePanel(); });
       PageKeys.OnSelectAll(this, SelectAll);
       AttachMarquee();
-      Loaded += (_, _) => { if (LibraryFolder.IsDesktop) DesktopFeatures.AttachDrop(this, AddFilesAsync); };
+      Loaded += (_, _) => { Purchases.Changed += ShowFree; if (LibraryFolder.IsDesktop) DesktopFeatures.AttachDrop(this, AddFilesAsync); };
       Unloaded += (_, _) =>
       {
+        Purchases.Changed -= ShowFree;
         foreach (var card in _cards) card.Dispose();
         if (_searchButton != null) DesktopFeatures.DetachCtrlF(_searchButton);
       };
@@ -121,6 +124,20 @@ public partial class LibraryPage : ContentPage
 
     /// <summary>Whether the folder is shown free, until Pro is bought.</summary>
     private void ShowFree() { bdFree.IsVisible = !Purchases.IsPro; }
+
+    /// <summary>The lock key: locks at once, as it does on the other pages.</summary>
+    private Task OpenBossAppAsync()
+    {
+      AppLock.Boss(Window);
+      return Task.CompletedTask;
+    }
+
+    /// <summary>Escape: leaves the selection or the albums page, else closes the search.</summary>
+    private void HidePanel()
+    {
+      if (_selecting || _albumsShown) OnBackButtonPressed();
+      else { edSearch.Text = string.Empty; edSearch.Unfocus(); }
+    }
 
     /// <summary>Opens the Pro page, with the button disabled while it is shown.</summary>
     private async void Free_Clicked(object sender, EventArgs e)
@@ -220,6 +237,22 @@ public partial class LibraryPage : ContentPage
           StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 14 },
         }, AppResources.Library_NewAlbum, () => { NewAlbum_Clicked(this, EventArgs.Empty); }, 14));
       }
+    }
+
+    /// <summary>Leaves the albums, in the sidebar or the phone's tiles, for the page <paramref name="show"/> shows.</summary>
+    private void SwitchPage(Action<string> show, string album)
+    {
+      if (Busy) return;
+      _albumsShown = false;
+      show(album);
+    }
+
+    /// <summary>Shows an album's cards; <c>null</c> is all files.</summary>
+    private void AlbumsPage(string album)
+    {
+      _album = album;
+      ShowAlbums();
+      ShowCards();
     }
 
     /// <summary>Puts a tile in its slot, two to a row.</summary>

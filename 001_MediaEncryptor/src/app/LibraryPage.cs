@@ -8,6 +8,7 @@ using Microsoft.Maui.Layouts;
 using Microsoft.UI.Input;
 using Ixvalio.MediaEncryptor.Core;
 using Ixvalio.MediaEncryptor.Resources.Strings;
+using PointerEventArgs = Microsoft.Maui.Controls.PointerEventArgs;
 
 namespace Ixvalio.MediaEncryptor;
 
@@ -41,7 +42,7 @@ public partial class LibraryPage : ContentPage
                         if (current.Kind == MediaKind.Photo)
                         {
                             var photo = new PhotoPage(items, index, _password, _preloads);
-                            photo.Moving += (_, _) => ShowMoving(photo.Move);
+                            photo.Moving += (_, _) => MaybeShowBeast(photo.Move);
                             photo.Content.TranslationX = drag * Width;
                             _opening = true;
                             await Navigation.PushModalAsync(photo, swiping);
@@ -54,8 +55,8 @@ public partial class LibraryPage : ContentPage
                         else
                         {
                             var player = new PlayerPage(items, index, _password,
-                                editable: !current.ExpiresAt.HasValue, _preloads);
-                            player.Moving += (_, _) => ShowMoving(player.Move);
+                                inLibrary: !current.ExpiresAt.HasValue, _preloads);
+                            player.Moving += (_, _) => MaybeShowBeast(player.Move);
                             player.Content.TranslationX = drag * Width;
                             _opening = true;
                             await Navigation.PushModalAsync(player, swiping);
@@ -334,7 +335,7 @@ public partial class LibraryPage : ContentPage
         {
             _hoverTimer = Dispatcher.CreateTimer();
             _hoverTimer.Interval = TimeSpan.FromMilliseconds(500);
-            _hoverTimer.Tick += (_, _) => _hovered?.NextFrame();
+            _hoverTimer.Tick += NextPreview;
         }
         card.NextFrame();
         _hoverTimer.Start();

@@ -430,7 +430,7 @@ var point = e.GetCurrentPoint(list);
 if (Busy || e.Pointer.PointerDeviceType != Microsoft.UI.Input.PointerDeviceType.Mouse ||
   !point.Properties.IsLeftButtonPressed || OnScrollBar(e.OriginalSource, list)) return;
 
-_dragFrom = point.Position;
+_dragFrom = new Point(point.Position.X, point.Position.Y);
 }
 
 void Marquee_Moved(object sender, PointerRoutedEventArgs e)

@@ -2,8 +2,7 @@ using System.ComponentModel;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Ixvalio.MediaEncryptor.Core;
-using Ixvalio.MediaEncryptor.Mobile.Media;
-using Ixvalio.MediaEncryptor.Mobile.Thumbnails;
+using Ixvalio.MediaEncryptor.Resources.Strings;
 using VisioForge.Core.Types.Events;
 using VisioForge.Core.VideoEdit;
 using VisioForge.Core.VideoThumbnailer;
@@ -12,7 +11,7 @@ namespace Ixvalio.MediaEncryptor;
 
 public partial class LibraryPage : ContentPage
 {
-    private static DataTemplate CreateLibraryCardTemplate()
+    private DataTemplate CreateLibraryCardTemplate()
     {
         return new DataTemplate(() =>
         {
@@ -40,15 +39,16 @@ public partial class LibraryPage : ContentPage
 
             var overlaySelection = new CheckBox
             {
+                InputTransparent = true,
                 HorizontalOptions = LayoutOptions.Start,
                 VerticalOptions = LayoutOptions.Start
             };
             overlaySelection.SetBinding(CheckBox.IsCheckedProperty, nameof(LibraryCard.IsSelected), BindingMode.TwoWay);
 
-            var captionSelection = new CheckBox();
+            var captionSelection = new CheckBox { InputTransparent = true };
             captionSelection.SetBinding(CheckBox.IsCheckedProperty, nameof(LibraryCard.IsSelected), BindingMode.TwoWay);
 
-            var preview = new Grid();
+            var preview = new Grid { HeightRequest = 150 };
             preview.Children.Add(glyph);
             preview.Children.Add(thumbnail);
             preview.Children.Add(badge);
@@ -58,9 +58,24 @@ public partial class LibraryPage : ContentPage
             caption.Children.Add(captionSelection);
             caption.Children.Add(description);
 
+            var more = new Button { Text = "⋯" };
+            SemanticProperties.SetDescription(more, AppResources.Library_FileMenu);
+            more.Clicked += More_Clicked;
+            caption.Children.Add(more);
+
             var layout = new VerticalStackLayout();
             layout.Children.Add(preview);
             layout.Children.Add(caption);
+
+            var tap = new TapGestureRecognizer();
+            tap.Tapped += Card_Tapped;
+            layout.GestureRecognizers.Add(tap);
+            var pointer = new PointerGestureRecognizer();
+            pointer.PointerEntered += Card_PointerEntered;
+            pointer.PointerExited += Card_PointerExited;
+            layout.GestureRecognizers.Add(pointer);
+            layout.Loaded += Card_Loaded;
+            layout.Unloaded += Card_Unloaded;
 
             return layout;
         });

@@ -93,7 +93,7 @@ public partial class LibraryPage : ContentPage
 
 	private async Task SaveIndexAsync()
 	{
-		SetBusy(value: true);
+		SetBusy(true);
 		try
 		{
 			await _index.SaveAsync(_folder, _password);
@@ -108,7 +108,7 @@ public partial class LibraryPage : ContentPage
 		}
 		finally
 		{
-			SetBusy(value: false);
+			SetBusy(false);
 		}
 	}
 
@@ -189,7 +189,7 @@ public partial class LibraryPage : ContentPage
 		{
 			(btAll, null),
 			(btVideo, MediaKind.Video),
-			(btPhoto, MediaKind.Picture),
+			(btPhoto, MediaKind.Photo),
 			(btAudio, MediaKind.Audio)
 		};
 		for (int i = 0; i < array.Length; i++)
@@ -214,7 +214,7 @@ public partial class LibraryPage : ContentPage
 		lbCounts.Text = string.Join(" · ", new string[4]
 		{
 			Count(cards, MediaKind.Video, AppResources.Library_VideosOne, AppResources.Library_VideosMany),
-			Count(cards, MediaKind.Picture, AppResources.Library_PhotosOne, AppResources.Library_PhotosMany),
+			Count(cards, MediaKind.Photo, AppResources.Library_PhotosOne, AppResources.Library_PhotosMany),
 			Count(cards, MediaKind.Audio, AppResources.Library_AudioCount, AppResources.Library_AudioCount),
 			(cards.Count > 0) ? LibraryCard.FormatSize(cards.Sum((LibraryCard card) => card.Item.Size)) : string.Empty
 		}.Where((string part) => part.Length > 0));
@@ -232,7 +232,7 @@ public partial class LibraryPage : ContentPage
 
 	private void Filter_Clicked(object sender, EventArgs e)
 	{
-		_kind = ((sender == btVideo) ? new MediaKind?(MediaKind.Video) : ((sender == btPhoto) ? new MediaKind?(MediaKind.Picture) : ((sender == btAudio) ? new MediaKind?(MediaKind.Audio) : null)));
+		_kind = ((sender == btVideo) ? new MediaKind?(MediaKind.Video) : ((sender == btPhoto) ? new MediaKind?(MediaKind.Photo) : ((sender == btAudio) ? new MediaKind?(MediaKind.Audio) : null)));
 		ShowCards();
 	}
 
