@@ -19,8 +19,7 @@ public static class HappenedThingsPage
     {
         if (missed.Count == 0) return;
 
-        var text = string.Format(CultureInfo.CurrentCulture, AppResources.Journal_Text, missed.Count)
-            + Environment.NewLine + Environment.NewLine
+        var text = AppResources.Journal_Text + Environment.NewLine
             + string.Join(Environment.NewLine, missed.Reverse().Take(Listed)
                 .Select(at => at.LocalDateTime.ToString("g", CultureInfo.CurrentCulture)));
         if (missed.Count > Listed)

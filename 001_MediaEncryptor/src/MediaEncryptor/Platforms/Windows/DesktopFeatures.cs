@@ -20,8 +20,9 @@ public static class DesktopFeatures
         drop.DragOver += (_, e) => e.AcceptedOperation = Microsoft.Maui.Controls.DataPackageOperation.Copy;
         drop.Drop += async (_, e) =>
         {
+            // The page's own drop target may have taken it already.
             var data = e.PlatformArgs?.DragEventArgs.DataView;
-            if (data == null || !data.Contains(StandardDataFormats.StorageItems))
+            if (e.Handled || data == null || !data.Contains(StandardDataFormats.StorageItems))
                 return;
 
             e.Handled = true;
