@@ -117,7 +117,6 @@ public partial class LibraryPage : ContentPage
       Unloaded += (_, _) =>
       {
         Purchases.Changed -= ShowFree;
-        foreach (var card in _cards) card.Dispose();
         if (_searchButton != null) DesktopFeatures.DetachCtrlF(_searchButton);
       };
     }

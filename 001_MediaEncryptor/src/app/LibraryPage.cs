@@ -358,6 +358,7 @@ public partial class LibraryPage : ContentPage
     {
         AppLock.Locked();
         _preloads.Clear();
+        foreach (var card in _cards) card.Dispose();
         _password.Dispose();
         Window!.Page = new UnlockPage();
     }
@@ -368,12 +369,13 @@ public partial class LibraryPage : ContentPage
 
     internal void OpenSecondPassword()
     {
-        if (CanSwitchPassword) Window!.Page = new UnlockPage(back: this);
+        if (CanSwitchPassword) Window!.Page = new UnlockPage(second: true, back: this);
     }
 
     public void ForgetPassword()
     {
         _preloads.Clear();
+        foreach (var card in _cards) card.Dispose();
         _password.Dispose();
     }
 
