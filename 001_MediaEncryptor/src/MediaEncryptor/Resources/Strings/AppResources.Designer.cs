@@ -1392,6 +1392,12 @@ namespace Ixvalio.MediaEncryptor.Resources.Strings {
             }
         }
         
+        public static string Onboarding_Open {
+            get {
+                return ResourceManager.GetString("Onboarding_Open", resourceCulture);
+            }
+        }
+        
         public static string Onboarding_PasswordText {
             get {
                 return ResourceManager.GetString("Onboarding_PasswordText", resourceCulture);
@@ -1785,6 +1791,12 @@ namespace Ixvalio.MediaEncryptor.Resources.Strings {
         public static string Purchase_Unavailable {
             get {
                 return ResourceManager.GetString("Purchase_Unavailable", resourceCulture);
+            }
+        }
+        
+        public static string Second_Unhide {
+            get {
+                return ResourceManager.GetString("Second_Unhide", resourceCulture);
             }
         }
         
@@ -2205,6 +2217,12 @@ namespace Ixvalio.MediaEncryptor.Resources.Strings {
         public static string Unlock_SecondTitle {
             get {
                 return ResourceManager.GetString("Unlock_SecondTitle", resourceCulture);
+            }
+        }
+        
+        public static string Unlock_ShowNames {
+            get {
+                return ResourceManager.GetString("Unlock_ShowNames", resourceCulture);
             }
         }
         
