@@ -13,6 +13,7 @@ public partial class App : Application
         var window = new Window(new SplashPage());
         // On start and each return to the app; Purchases asks at most every ten minutes.
         window.Activated += (_, _) => Purchases.RefreshIfEnding();
+        AppLock.Watch(window);
         return window;
     }
 }
