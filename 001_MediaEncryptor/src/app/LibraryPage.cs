@@ -369,7 +369,7 @@ public partial class LibraryPage : ContentPage
 
     internal void OpenSecondPassword()
     {
-        if (CanSwitchPassword) Window!.Page = new UnlockPage(second: true, back: this);
+        if (CanSwitchPassword) Window!.Page = new UnlockPage(firstRun: true, second: true, back: this);
     }
 
     public void ForgetPassword()
