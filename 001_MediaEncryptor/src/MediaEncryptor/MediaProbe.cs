@@ -30,7 +30,7 @@ public static class MediaProbe
   private static async Task<MediaDetails> ReadDetailsAsync(string path, CancellationToken cancellationToken)
   {
     MediaKind kind = MediaInfo.KindOf(path);
-    if (kind == MediaKind.Image)
+    if (kind == MediaKind.Photo)
     {
       // Stills need no media reader at all.
       using SKCodec? codec = SKCodec.Create(path);
