@@ -299,15 +299,15 @@ public partial class CameraPage : ContentPage
     static HEVCEncoderBlock? HevcEncoder(int height, (int Width, int Height) frame, double rate)
     {
         if (!AppSettings.CameraHevc) return null;
-        AppSettings.CameraKbps(height, true);
-        HEVCEncoderBlock.GetDefaultSettings();
-        return null;
+        var settings = HEVCEncoderBlock.GetDefaultSettings();
+        settings.Bitrate = AppSettings.CameraKbps(height, true);
+        return new HEVCEncoderBlock(settings);
     }
 
     static H264EncoderBlock H264Encoder(int height)
     {
         var settings = H264EncoderBlock.GetDefaultSettings();
-        AppSettings.CameraKbps(height, false);
+        settings.Bitrate = AppSettings.CameraKbps(height, false);
         return new H264EncoderBlock(settings);
     }
 
