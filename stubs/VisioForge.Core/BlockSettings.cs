@@ -150,9 +150,13 @@ namespace VisioForge.Core.Types.X.VideoEncoders
 {
     public class H264EncoderSettings
     {
+        /// <summary>In Kbit/s.</summary>
+        public int Bitrate { get; set; }
     }
 
     public class HEVCEncoderSettings
     {
+        /// <summary>In Kbit/s.</summary>
+        public int Bitrate { get; set; }
     }
 }
