@@ -107,7 +107,7 @@ public partial class OpenFilePage : ContentPage
         {
             Page page = info.Kind == MediaKind.Photo
                 ? new PhotoPage(new[] { new LibraryItem(_path, 0, info) }, 0, password)
-                : new PlayerPage(new[] { new LibraryItem(_path, 0, info) }, 0, password);
+                : new PlayerPage(new[] { new LibraryItem(_path, 0, info) }, 0, password, inLibrary: false);
 
             await Navigation.PushModalAsync(page);
         }

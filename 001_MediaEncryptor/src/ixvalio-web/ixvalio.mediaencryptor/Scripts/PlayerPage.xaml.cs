@@ -112,7 +112,7 @@ public partial class PlayerPage : ContentPage
 		get { return _info.Kind == MediaKind.Video && _info.HasVideo; }
 	}
 
-	public PlayerPage(IReadOnlyList<LibraryItem> files, int index, LibraryPassword password, bool inLibrary = false, Dictionary<string, Task<byte[]>> preloads = null)
+	public PlayerPage(IReadOnlyList<LibraryItem> files, int index, LibraryPassword password, bool inLibrary = true, Dictionary<string, Task<byte[]>> preloads = null)
 	{
 		InitializeComponent();
 		gdControls.SizeChanged += (_, _) => Dispatcher.Dispatch(PlaceTools);
