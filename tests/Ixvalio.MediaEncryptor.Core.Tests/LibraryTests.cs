@@ -53,6 +53,8 @@ public sealed class LibraryTests : IDisposable
         // Once a file has opened, the library's next files reuse its salt rather than a new, slow key.
         (string next, _) = await EncryptAsync(10, password: unlocked);
         Assert.Equal(File.ReadAllBytes(path)[12..28], File.ReadAllBytes(next)[12..28]);
+        // Each file still has a nonce of its own, or the library would reuse one keystream.
+        Assert.NotEqual(File.ReadAllBytes(path)[28..44], File.ReadAllBytes(next)[28..44]);
     }
 
     [Fact]
@@ -137,9 +139,9 @@ public sealed class LibraryTests : IDisposable
         using (LibraryPassword wrong = new("wrong horse", 1000))
             Assert.Empty(LibraryIndex.Load(_folder, wrong).Names);
 
-        // An album file of this password that was just written and is cut short may still be syncing.
+        // An album file of this password that was just written and is cut short, here inside its albums, may still be syncing.
         using (FileStream stream = File.OpenWrite(file))
-            stream.SetLength(stream.Length - 1);
+            stream.SetLength(PayloadAt + 10);
         Assert.Throws<IOException>(() => LibraryIndex.Load(_folder, _password));
     }
 
@@ -181,16 +183,17 @@ public sealed class LibraryTests : IDisposable
     public async Task CutShortFileIsDamagedAndStopsDecrypting()
     {
         (string path, byte[] media) = await EncryptAsync(10_000);
-        using (FileStream file = File.OpenWrite(path))
-            file.SetLength(PayloadAt + 6000);
-
-        InvalidDataException error = await Assert.ThrowsAsync<InvalidDataException>(() => MediaFileEncryptor.DecryptAsync(path, Stream.Null, _password));
-        Assert.Contains("cut short", error.Message);
         using (EncryptedMediaStream stream = new(path, _password))
         {
+            // Cut while it is read, as a sync provider may.
+            using (FileStream file = new(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                file.SetLength(PayloadAt + 6000);
             Assert.Equal(media[..6000], ReadAll(stream));
             Assert.True(stream.IsCutShort);
         }
+
+        InvalidDataException error = await Assert.ThrowsAsync<InvalidDataException>(() => MediaFileEncryptor.DecryptAsync(path, Stream.Null, _password));
+        Assert.Contains("cut short", error.Message);
 
         List<LibraryItem> items = MediaLibrary.Scan(_folder, _password, out int unreadable);
         Assert.True(Assert.Single(items).Damaged);
