@@ -1,6 +1,5 @@
 // A stand-in for Plugin.InAppBilling: only the types and members the project calls, in the shapes
-// it calls them. No store is reached: connecting fails and no purchases are found (unpaid), unless
-// a test sets CrossInAppBilling.Current to its own IInAppBilling.
+// it calls them. No store is reached: connecting fails and no purchases are found (unpaid).
 
 namespace Plugin.InAppBilling;
 
@@ -82,8 +81,8 @@ public class InAppBillingImplementation
 /// <summary>The store this process talks to.</summary>
 public static class CrossInAppBilling
 {
-    /// <summary>No store by default; a test may set its own.</summary>
-    public static IInAppBilling Current { get; set; } = new Unpaid();
+    /// <summary>No store here.</summary>
+    public static IInAppBilling Current { get; } = new Unpaid();
 
     // No store here: connecting fails and nothing has been bought.
     sealed class Unpaid : IInAppBilling

@@ -41,15 +41,11 @@ namespace VisioForge.Core.Types.X.Sources
 
         public VideoFrameRate FrameRate { get; init; }
 
-        public VideoCaptureDeviceFormat ToFormat() => new() { Width = Width, Height = Height, FrameRate = FrameRate };
+        public VideoCaptureDeviceFormat ToFormat() => new() { FrameRate = FrameRate };
     }
 
     public class VideoCaptureDeviceFormat
     {
-        public int Width { get; set; }
-
-        public int Height { get; set; }
-
         public VideoFrameRate FrameRate { get; set; }
     }
 
@@ -57,10 +53,7 @@ namespace VisioForge.Core.Types.X.Sources
     {
         public VideoCaptureDeviceSourceSettings(VideoCaptureDeviceInfo device)
         {
-            Device = device;
         }
-
-        public VideoCaptureDeviceInfo Device { get; }
 
         public required VideoCaptureDeviceFormat Format { get; set; }
 
@@ -86,13 +79,7 @@ namespace VisioForge.Core.Types.X.Sources
     {
         public AudioCaptureDeviceSourceSettings(AudioCaptureDeviceInfo device, AudioCaptureDeviceFormat? format)
         {
-            Device = device;
-            Format = format;
         }
-
-        public AudioCaptureDeviceInfo Device { get; }
-
-        public AudioCaptureDeviceFormat? Format { get; }
     }
 }
 
@@ -100,8 +87,6 @@ namespace VisioForge.Core.Types.X.Special
 {
     public enum TeeQueueLeaky
     {
-        No,
-        Upstream,
         Downstream,
     }
 
@@ -117,10 +102,7 @@ namespace VisioForge.Core.Types.X.Special
     {
         public CustomMediaBlockSettings(string elementName)
         {
-            ElementName = elementName;
         }
-
-        public string ElementName { get; }
 
         public List<CustomMediaBlockPad> Pads { get; } = [];
     }

@@ -21,26 +21,12 @@ public enum EventType
 
 public delegate PadProbeReturn PadProbeCallback(Pad pad, PadProbeInfo info);
 
-/// <summary>A pad of a GStreamer element; it keeps the probes added to it.</summary>
+/// <summary>A pad of a GStreamer element.</summary>
 public class Pad
 {
-    private readonly List<(PadProbeType Type, PadProbeCallback Callback)> _probes = [];
-
-    public Pad(string name)
+    /// <summary>Adds a probe; as no data flows here, it is not kept.</summary>
+    public void AddProbe(PadProbeType type, PadProbeCallback callback)
     {
-        Name = name;
-    }
-
-    public string Name { get; }
-
-    /// <summary>Adds a probe and returns its id.</summary>
-    public ulong AddProbe(PadProbeType type, PadProbeCallback callback)
-    {
-        lock (_probes)
-        {
-            _probes.Add((type, callback));
-            return (ulong)_probes.Count;
-        }
     }
 
     /// <summary>The sticky event of that type; null, as no event has passed this pad.</summary>
@@ -87,26 +73,8 @@ public class Buffer
     public ulong Pts { get; init; } = ulong.MaxValue;
 }
 
-/// <summary>A GStreamer element; it keeps the pads requested from it.</summary>
+/// <summary>A GStreamer element.</summary>
 public class Element
 {
-    private readonly List<Pad> _pads = [];
-
-    public Element(string name)
-    {
-        Name = name;
-    }
-
-    public string Name { get; }
-
-    public Pad RequestPadSimple(string name)
-    {
-        var pad = new Pad(name);
-        lock (_pads)
-        {
-            _pads.Add(pad);
-        }
-
-        return pad;
-    }
+    public Pad RequestPadSimple(string name) => new();
 }

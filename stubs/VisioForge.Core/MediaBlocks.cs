@@ -1,6 +1,6 @@
 // A stand-in for the VisioForge Media Blocks SDK: the pipeline and the blocks the project builds,
-// only the members the project calls. A pipeline keeps its blocks and links, but nothing here
-// captures, decodes, encodes or renders: asked to start, a pipeline reports an error and stays stopped.
+// only the members the project calls. Nothing here captures, decodes, encodes or renders: asked to
+// start, a pipeline reports an error and stays stopped.
 
 using SkiaSharp;
 using VisioForge.Core.GStreamer;
@@ -34,17 +34,11 @@ namespace VisioForge.Core.MediaBlocks
     {
         private readonly Gst.Pad _pad;
 
-        public MediaBlockPad(MediaBlock block, MediaBlockPadDirection direction, MediaBlockPadMediaType mediaType)
+        public MediaBlockPad(MediaBlockPadMediaType mediaType)
         {
-            Block = block;
-            Direction = direction;
             MediaType = mediaType;
-            _pad = new Gst.Pad(direction == MediaBlockPadDirection.In ? "sink" : "src");
+            _pad = new Gst.Pad();
         }
-
-        public MediaBlock Block { get; }
-
-        public MediaBlockPadDirection Direction { get; }
 
         public MediaBlockPadMediaType MediaType { get; }
 
@@ -56,8 +50,8 @@ namespace VisioForge.Core.MediaBlocks
     {
         protected MediaBlock(MediaBlockPadMediaType[] inputs, MediaBlockPadMediaType[] outputs)
         {
-            Inputs = Array.ConvertAll(inputs, type => new MediaBlockPad(this, MediaBlockPadDirection.In, type));
-            Outputs = Array.ConvertAll(outputs, type => new MediaBlockPad(this, MediaBlockPadDirection.Out, type));
+            Inputs = Array.ConvertAll(inputs, type => new MediaBlockPad(type));
+            Outputs = Array.ConvertAll(outputs, type => new MediaBlockPad(type));
         }
 
         public MediaBlockPad[] Inputs { get; }
@@ -71,9 +65,6 @@ namespace VisioForge.Core.MediaBlocks
 
     public class MediaBlocksPipeline : IAsyncDisposable
     {
-        private readonly List<MediaBlock> _blocks = [];
-        private readonly List<(MediaBlockPad Output, MediaBlockPad Input)> _links = [];
-
         public MediaBlocksPipeline(string? name = null, ContextX? context = null)
         {
         }
@@ -84,20 +75,8 @@ namespace VisioForge.Core.MediaBlocks
         public event EventHandler<EventArgs>? OnStop;
 #pragma warning restore CS0067
 
-        /// <summary>Links an output pad to an input pad, keeping both blocks.</summary>
-        public bool Connect(MediaBlockPad output, MediaBlockPad input)
-        {
-            foreach (var block in new[] { output.Block, input.Block })
-            {
-                if (!_blocks.Contains(block))
-                {
-                    _blocks.Add(block);
-                }
-            }
-
-            _links.Add((output, input));
-            return true;
-        }
+        /// <summary>Links an output pad to an input pad; nothing flows through the link here.</summary>
+        public bool Connect(MediaBlockPad output, MediaBlockPad input) => true;
 
         /// <summary>No certificate is accepted: the stand-in holds no way to verify the maker's.</summary>
         public Task<bool> SetLicenseCertificateAsync(byte[] certificate) => Task.FromResult(false);
@@ -126,12 +105,7 @@ namespace VisioForge.Core.MediaBlocks
 
         public bool NextFrame() => false;
 
-        public ValueTask DisposeAsync()
-        {
-            _links.Clear();
-            _blocks.Clear();
-            return ValueTask.CompletedTask;
-        }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 }
 

@@ -72,10 +72,7 @@ public class SkinActionEventArgs : EventArgs
 {
     public SkinActionEventArgs(SkinElementType type)
     {
-        Type = type;
     }
-
-    public SkinElementType Type { get; }
 
     /// <summary>Set by a handler that has dealt with the action.</summary>
     public bool HandleAndIgnore { get; set; }

@@ -119,10 +119,6 @@ namespace VisioForge.Core.Types
 
     public enum RotateMode
     {
-        Rotate0,
-        Rotate90,
-        Rotate180,
-        Rotate270,
     }
 
     public enum MessageBoxResult
@@ -134,7 +130,6 @@ namespace VisioForge.Core.Types
 
     public enum MessageBoxDialogButtons
     {
-        OK,
     }
 
     public enum MouseButton
