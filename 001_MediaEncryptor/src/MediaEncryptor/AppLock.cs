@@ -105,8 +105,10 @@ public static class AppLock
             return;
         }
 
-        // Idle time and minimising don't break into work; the boss key waits only for a password being tried.
-        if (!boss && (Opening() || library is { IsJobRunning: true, IsCopying: false })) return;
+        // Idle time and minimising don't break into work, which an encrypt page waiting for Start is not; the
+        // boss key waits only for a password being tried.
+        bool Waiting() => navigation.ModalStack.OfType<EncryptPage>().Any(page => page.IsWaiting);
+        if (!boss && (Opening() || library is { IsJobRunning: true, IsCopying: false } && !Waiting())) return;
         while (Opening()) await Task.Delay(Check);
 
         IsLocking = true;

@@ -113,7 +113,7 @@ public partial class LibraryPage : ContentPage
       PageKeys.OnEscape(this, () => { HidePanel(); });
       PageKeys.OnSelectAll(this, SelectAll);
       AttachMarquee();
-      Loaded += (_, _) => { Purchases.Changed += ShowFree; if (LibraryFolder.IsDesktop) DesktopFeatures.AttachDrop(this, AddFilesAsync); };
+      Loaded += (_, _) => { Purchases.Changed += ShowFree; ShowFree(); if (LibraryFolder.IsDesktop) DesktopFeatures.AttachDrop(this, AddFilesAsync); };
       Unloaded += (_, _) =>
       {
         Purchases.Changed -= ShowFree;

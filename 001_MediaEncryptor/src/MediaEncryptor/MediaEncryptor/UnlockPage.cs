@@ -29,13 +29,8 @@ public partial class UnlockPage : ContentPage
         var context = new PageContext { page = this };
         Loaded += context.FocusPassword;
         svForm.SizeChanged += context.ScrollAfterLayout;
-        // Фокус поля — это смена его IsFocused.
-        foreach (var entry in new[] { edPassword, edRepeat })
-            entry.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(IsFocused) && entry.IsFocused)
-                    context.ScrollAfterFocus(entry, new FocusEventArgs(entry, true));
-            };
+        edPassword.Focused += context.ScrollAfterFocus;
+        edRepeat.Focused += context.ScrollAfterFocus;
 
         _folder = folder ?? LibraryFolder.Get();
         _hadFiles = hadFiles;

@@ -252,7 +252,7 @@ public partial class LibraryPage : ContentPage
 		{
 			IEnumerable<FileResult> enumerable = await FilePicker.Default.PickMultipleAsync((PickOptions?)null);
 			List<string> files = enumerable?.OfType<FileResult>().Select((FileResult file) => file.FullPath).ToList();
-			await EncryptFilesAsync(files ?? new List<string>());
+			await AddFilesAsync(files ?? new List<string>());
 		}
 	}
 
