@@ -308,11 +308,17 @@ public partial class SkinPlayerControls : IDisposable
 
     private void SkinPlayerControls_Unloaded(object sender, EventArgs e)
     {
-        this.Dispose();
+        // the page may come back: only pause the position polling, Dispose is left to the owner
+        this._tmPosition?.Stop();
     }
 
     private void PlaybackPanel_Loaded(object sender, EventArgs e)
     {
+        if (this._player != null && this._player.State != PlaybackState.Stop)
+        {
+            this._tmPosition?.Start();
+        }
+
         this.UpdateUI();
     }
 
@@ -674,7 +680,7 @@ public partial class SkinPlayerControls : IDisposable
     {
         if (OnAction != null)
         {
-            var evt = new SkinActionEventArgs(SkinElementType.PlayButton_Options);
+            var evt = new SkinActionEventArgs(SkinElementType.Audio);
 
             OnAction.Invoke(this, evt);
 

@@ -59,8 +59,11 @@ namespace VisioForge.Core.UI.MAUI
 
         private void SkinIconElement_HandlerChanged(object sender, EventArgs e)
         {
-            var pvx = (sender as SVGButton).Handler.PlatformView as SkiaSharp.Views.Windows.SKXamlCanvas;
-            pvx.PointerPressed += Pvx_PointerPressed;
+            var pvx = (sender as SVGButton).Handler?.PlatformView as SkiaSharp.Views.Windows.SKXamlCanvas;
+            if (pvx != null)
+            {
+                pvx.PointerPressed += Pvx_PointerPressed;
+            }
         }
 
         private void Pvx_PointerPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
@@ -79,6 +82,8 @@ namespace VisioForge.Core.UI.MAUI
                 svgTest.Load(stream);
                 _svgLoaded = true;
             }
+
+            MainThread.BeginInvokeOnMainThread(InvalidateSurface);
         }
 
         private void CanvasViewOnPaintSurface(object sender, SkiaSharp.Views.Maui.SKPaintSurfaceEventArgs args)
