@@ -470,6 +470,7 @@ public class VideoView : IDisposable, INotifyPropertyChanged, IVideoView, IVideo
             _tempFrame = null;
             InvalidateIntl();
         }
+        RemoveUIEvents(); // a restart on the same view must not subscribe twice
         AddUIEvents();
     }
 
