@@ -11,6 +11,8 @@ public sealed class EncryptRow : INotifyPropertyChanged
 {
     private string _status;
     private string _details;
+    private bool _done;
+    private bool _failed;
 
     public EncryptRow(string path)
     {
@@ -28,15 +30,15 @@ public sealed class EncryptRow : INotifyPropertyChanged
     public string Name => System.IO.Path.GetFileName(Path);
 
     /// <summary>Set once the row has been sealed.</summary>
-    public bool IsDone { get; set; }
+    public bool IsDone { get => _done; set => Set(ref _done, value); }
 
     /// <summary>Set once the seal has thrown.</summary>
-    public bool IsFailed { get; set; }
+    public bool IsFailed { get => _failed; set => Set(ref _failed, value); }
 
     public string Status { get => _status; set => Set(ref _status, value); }
     public string Details { get => _details; set => Set(ref _details, value); }
 
-    private void Set(ref string field, string value, [CallerMemberName] string name = "")
+    private void Set<T>(ref T field, T value, [CallerMemberName] string name = "")
     {
         field = value;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
