@@ -86,7 +86,7 @@ public static class MediaLibrary
 	/// <summary>Whether this file's header reads under the password.</summary>
 	internal static bool HeaderTakes(string path, LibraryPassword password)
 	{
-		Span<byte> head = stackalloc byte[76];
+		Span<byte> head = stackalloc byte[MediaFileEncryptor.HeaderSize];
 		using (FileStream stream = File.OpenRead(path))
 			if (stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false) < head.Length)
 				return false;
