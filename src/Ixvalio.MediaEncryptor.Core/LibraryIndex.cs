@@ -65,7 +65,7 @@ public sealed class LibraryIndex
 				// Any other unreadable file is skipped.
 				if (ex is InvalidDataException
 				    && DateTime.UtcNow - File.GetLastWriteTimeUtc(path) < SyncWait
-				    && MediaLibrary.HeaderTakes(path, password))
+				    && MediaLibrary.HeaderOpens(path, password))
 				{
 					throw new IOException("An album file of this password is cut short: it may still be syncing.", ex);
 				}

@@ -59,7 +59,7 @@ public static class MediaLibrary
 				{
 					// The header itself still reads under this password: the file is damaged.
 					// Otherwise the header is what failed: the file is untied.
-					if (HeaderTakes(path, password))
+					if (HeaderOpens(path, password))
 						damaged = true;
 					else
 						untied = true;
@@ -84,7 +84,7 @@ public static class MediaLibrary
 	}
 
 	/// <summary>Whether this file's header reads under the password.</summary>
-	internal static bool HeaderTakes(string path, LibraryPassword password)
+	internal static bool HeaderOpens(string path, LibraryPassword password)
 	{
 		Span<byte> head = stackalloc byte[MediaFileEncryptor.HeaderSize];
 		using (FileStream stream = File.OpenRead(path))
