@@ -94,7 +94,7 @@ public partial class LibraryPage : ContentPage
         once = (_, _) =>
         {
           Appearing -= once;
-          MainThread.BeginInvokeOnMainThread(() => { HappenedThingsPage.MaybeShow(this, missed); });
+          MainThread.BeginInvokeOnMainThread(() => { LoginJournalAlert.MaybeShow(this, missed); });
         };
         Appearing += once;
       }

@@ -7,7 +7,7 @@ namespace Ixvalio.MediaEncryptor;
 /// Tells the user, once the library is open, about the wrong passwords <see cref="LoginJournal"/>
 /// recorded since it was last opened.
 /// </summary>
-public static class HappenedThingsPage
+public static class LoginJournalAlert
 {
     /// <summary>How many of the times are listed; the rest are counted.</summary>
     const int Listed = 10;
