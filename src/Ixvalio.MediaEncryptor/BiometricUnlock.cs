@@ -68,8 +68,8 @@ public static class BiometricUnlock
         return await ReadAsync(folder);
     }
 
-    /// <summary>Подписи предложения разблокировки через Windows Hello: текст и действие.</summary>
-    public static (string Message, string Action) Labels() => (
+    /// <summary>Подписи разблокировки через Windows Hello: кнопки и предложения запомнить пароль.</summary>
+    public static (string Button, string Remember) Labels() => (
         Resources.Strings.AppResources.Unlock_Hello,
         Resources.Strings.AppResources.Unlock_HelloRemember);
 

@@ -22,11 +22,11 @@ public partial class OnboardingPage : ContentPage
     var mobile = DeviceInfo.Platform == DevicePlatform.Android || DeviceInfo.Platform == DevicePlatform.iOS;
     _screens =
     [
-      ("logo.png", AppResources.Onboarding_PasswordTitle, AppResources.Onboarding_PasswordText, (string?)null),
+      ("logo.png", AppResources.Onboarding_PasswordTitle, AppResources.Onboarding_PasswordText, null),
       ("shield.png", AppResources.Onboarding_EncryptTitle, AppResources.Onboarding_EncryptText, mobile ? AppResources.Onboarding_Camera : null),
-      ("tab_albums_on.png", AppResources.Onboarding_ViewTitle, DeviceInfo.Idiom == DeviceIdiom.Phone ? AppResources.Onboarding_ViewPhone : AppResources.Onboarding_ViewOther, (string?)null),
-      ("key.png", AppResources.Onboarding_ShareTitle, AppResources.Onboarding_ShareText, (string?)null),
-      ("lock.png", AppResources.Onboarding_LockTitle, string.Format(CultureInfo.CurrentCulture, AppResources.Onboarding_LockText, BiometricUnlock.Labels().Item1), LibraryFolder.IsDesktop && KeyBindings.Labels(KeyAction.Boss) is { Length: > 0 } keys ? string.Format(CultureInfo.CurrentCulture, AppResources.Onboarding_LockDesktop, keys) : null),
+      ("tab_albums_on.png", AppResources.Onboarding_ViewTitle, DeviceInfo.Idiom == DeviceIdiom.Phone ? AppResources.Onboarding_ViewPhone : AppResources.Onboarding_ViewOther, null),
+      ("key.png", AppResources.Onboarding_ShareTitle, AppResources.Onboarding_ShareText, null),
+      ("lock.png", AppResources.Onboarding_LockTitle, string.Format(CultureInfo.CurrentCulture, AppResources.Onboarding_LockText, BiometricUnlock.Labels().Button), LibraryFolder.IsDesktop && KeyBindings.Labels(KeyAction.Boss) is { Length: > 0 } keys ? string.Format(CultureInfo.CurrentCulture, AppResources.Onboarding_LockDesktop, keys) : null),
     ];
     var outline = (Color)Application.Current!.Resources["Outline"];
     _dots = _screens.Select(_ => new Microsoft.Maui.Controls.Shapes.Ellipse { WidthRequest = 8, HeightRequest = 8, Fill = outline }).ToArray();
