@@ -39,12 +39,12 @@ public static class PageKeys
 
 				foreach (var shortcut in keys())
 				{
-					var shift = shortcut.StartsWith("Shift+", StringComparison.Ordinal);
+					var shift = shortcut.StartsWith(KeyBindings.Shift, StringComparison.Ordinal);
 					var command = shortcut.StartsWith(Command, StringComparison.Ordinal);
 					var key = new Microsoft.UI.Xaml.Input.KeyboardAccelerator
 					{
 						Key = Enum.Parse<Windows.System.VirtualKey>
-							(shift ? shortcut[6..] : command ? shortcut[8..] : shortcut),
+							(shift ? shortcut[KeyBindings.Shift.Length..] : command ? shortcut[Command.Length..] : shortcut),
 						Modifiers = shift ? Windows.System.VirtualKeyModifiers.Shift :
 							command ? Windows.System.VirtualKeyModifiers.Control :
 							Windows.System.VirtualKeyModifiers.None
@@ -84,8 +84,8 @@ public static class PageKeys
 					.HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down))
 			{
 				e.Handled = true;
-				if (KeyBindings.Keys.Contains("Shift+" + key))
-					captured("Shift+" + key);
+				if (KeyBindings.Keys.Contains(KeyBindings.Shift + key))
+					captured(KeyBindings.Shift + key);
 			}
 			else if (KeyBindings.Keys.Contains(key))
 			{
