@@ -26,7 +26,7 @@ internal static class Downloads {
 		var stem = Path.GetFileNameWithoutExtension(name);
 		var extension = Path.GetExtension(name);
 		var n = 2;
-		while (Path.Exists(path) || Path.Exists(path + ".part"))
+		while (Path.Exists(path) || Path.Exists(path + MediaFileEncryptor.PartExtension))
 			path = Path.Combine(folder, $"{stem} ({n++}){extension}");
 		return path;
 	}
