@@ -123,7 +123,7 @@ public static class MediaProbe
     int storedWidth = turned ? height : width;
     int storedHeight = turned ? width : height;
     using SKBitmap scaled = bitmap.Resize(new SKImageInfo(storedWidth, storedHeight), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear))!;
-    using SKBitmap upright = Artwork.Upright(scaled, origin)!;
+    using SKBitmap upright = Artwork.Upright(scaled, origin);
     using SKData data = upright.Encode(SKEncodedImageFormat.Jpeg, JpegQuality);
     return data.ToArray();
   }
