@@ -400,7 +400,7 @@ public class VideoView : IDisposable, INotifyPropertyChanged, IVideoView, IVideo
 
     private void WPFScreen_PointerMoved(object sender, PointerRoutedEventArgs e)
     {
-        var point = e.GetCurrentPoint((UIElement)this._canvas);
+        var point = e.GetCurrentPoint(this._canvas);
         PushMouseMove((int)point.Position.X, (int)point.Position.Y);
     }
 
@@ -410,7 +410,7 @@ public class VideoView : IDisposable, INotifyPropertyChanged, IVideoView, IVideo
 
     private void WPFScreen_PointerPressed(object sender, PointerRoutedEventArgs e)
     {
-        var point = e.GetCurrentPoint((UIElement)this._canvas);
+        var point = e.GetCurrentPoint(this._canvas);
         var mouseButton = GetMouseButton(point.Properties);
         PushMouseButtonDown((int)point.Position.X, (int)point.Position.Y, mouseButton);
     }
@@ -429,22 +429,19 @@ public class VideoView : IDisposable, INotifyPropertyChanged, IVideoView, IVideo
 
     private void WPFScreen_PointerReleased(object sender, PointerRoutedEventArgs e)
     {
-        var point = e.GetCurrentPoint((UIElement)this._canvas);
+        var point = e.GetCurrentPoint(this._canvas);
         var mouseButton = GetMouseButton(point.Properties);
         PushMouseButtonUp((int)point.Position.X, (int)point.Position.Y, mouseButton);
     }
 
     private static MouseButton GetMouseButton(PointerPointProperties properties)
     {
-        var updateKind = properties.PointerUpdateKind;
-
-        var mouseButton = updateKind switch
+        return properties.PointerUpdateKind switch
         {
             PointerUpdateKind.RightButtonPressed or PointerUpdateKind.RightButtonReleased => MouseButton.Right,
             PointerUpdateKind.MiddleButtonPressed or PointerUpdateKind.MiddleButtonReleased => MouseButton.Middle,
             _ => MouseButton.Left
         };
-        return mouseButton;
     }
 
     /// <summary>
