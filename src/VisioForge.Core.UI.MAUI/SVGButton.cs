@@ -54,10 +54,10 @@ namespace VisioForge.Core.UI.MAUI
             this.BackgroundColor = Colors.Transparent;
             PaintSurface += CanvasViewOnPaintSurface;
 
-            HandlerChanged += SkinIconElement_HandlerChanged;
+            HandlerChanged += SVGButton_HandlerChanged;
         }
 
-        private void SkinIconElement_HandlerChanged(object sender, EventArgs e)
+        private void SVGButton_HandlerChanged(object sender, EventArgs e)
         {
             var pvx = (sender as SVGButton).Handler?.PlatformView as SkiaSharp.Views.Windows.SKXamlCanvas;
             if (pvx != null)
@@ -77,9 +77,9 @@ namespace VisioForge.Core.UI.MAUI
 
             using (var stream = await FileSystem.OpenAppPackageFileAsync(name))
             {
-                SKSvg svgTest = new SKSvg();
-                _svg = svgTest;
-                svgTest.Load(stream);
+                SKSvg svg = new SKSvg();
+                _svg = svg;
+                svg.Load(stream);
                 _svgLoaded = true;
             }
 
