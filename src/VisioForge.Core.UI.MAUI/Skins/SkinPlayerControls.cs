@@ -40,8 +40,7 @@ public partial class SkinPlayerControls : IDisposable
 
     private static void SkinNamePropertyChanged(BindableObject bindable, object oldvalue, object newvalue)
     {
-        var obj = (SkinPlayerControls)bindable;
-        obj?.SkinNamePropertyChanged((string)newvalue);
+        ((SkinPlayerControls)bindable)?.SkinNamePropertyChanged((string)newvalue);
     }
 
     public event EventHandler<SkinActionEventArgs> OnAction;
@@ -121,7 +120,7 @@ public partial class SkinPlayerControls : IDisposable
 
         this.pnMain.HandlerChanged += this.pnMain_HandlerChanged;
 
-        this.Loaded += this.PlaybackPanel_Loaded;
+        this.Loaded += this.SkinPlayerControls_Loaded;
         this.Unloaded += this.SkinPlayerControls_Unloaded;
     }
 
@@ -135,7 +134,7 @@ public partial class SkinPlayerControls : IDisposable
         }
 
 #if __WINDOWS__
-        var unloadedPanel = (LayoutPanel)platformView;
+        var panel = (LayoutPanel)platformView;
 
         if (this._windowsPlatformView != null)
         {
@@ -143,7 +142,7 @@ public partial class SkinPlayerControls : IDisposable
             this._windowsPlatformView.PointerExited -= this.Win_PointerExited;
         }
 
-        this._windowsPlatformView = unloadedPanel;
+        this._windowsPlatformView = panel;
         this._windowsPlatformView.PointerEntered += this.Win_PointerEntered;
         this._windowsPlatformView.PointerExited += this.Win_PointerExited;
 #endif
@@ -312,7 +311,7 @@ public partial class SkinPlayerControls : IDisposable
         this._tmPosition?.Stop();
     }
 
-    private void PlaybackPanel_Loaded(object sender, EventArgs e)
+    private void SkinPlayerControls_Loaded(object sender, EventArgs e)
     {
         if (this._player != null && this._player.State != PlaybackState.Stop)
         {
@@ -375,7 +374,7 @@ public partial class SkinPlayerControls : IDisposable
         }
     }
 
-    private async void slTimeline_ValueChanged(object sender, ValueChangedEventArgs e)
+    private async void slSeeking_ValueChanged(object sender, ValueChangedEventArgs e)
     {
         if (this._isTimerUpdate == false && this._player != null)
         {
