@@ -195,12 +195,12 @@ namespace VisioForge.Core.UI.MAUI.Skins
 
             SkinElementData el = _skin.GetElement(_type);
 
-            var b = el.GetByState(_state); // Get element by specific state
+            var data = el.GetByState(_state); // Get element by specific state
             _drawStates = false;
 
-            if (b == null) // Getting Normal state as default
+            if (data == null) // Getting Normal state as default
             {
-                b = el.GetByState(SkinElementState.Normal);
+                data = el.GetByState(SkinElementState.Normal);
                 _drawStates = true;
             }
 
@@ -209,7 +209,7 @@ namespace VisioForge.Core.UI.MAUI.Skins
             {
                 _svg = null;
                 var svg = new SKSvg();
-                MemoryStream stream = new MemoryStream(b);
+                MemoryStream stream = new MemoryStream(data);
                 svg.Load(stream);
                 stream?.Dispose();
                 _svg = svg;
@@ -220,7 +220,7 @@ namespace VisioForge.Core.UI.MAUI.Skins
             else
             {
                 _png?.Dispose();
-                _png = SKBitmap.Decode(b);
+                _png = SKBitmap.Decode(data);
                 _svg = null;
             }
 
@@ -247,10 +247,10 @@ namespace VisioForge.Core.UI.MAUI.Skins
 
         private void DrawPNG(SKPaintSurfaceEventArgs args)
         {
-            SKCanvas surface = args.Surface.Canvas;
+            SKCanvas canvas = args.Surface.Canvas;
             SKImageInfo info = args.Info;
 
-            surface.Translate(info.Width / 2.0f, info.Height / 2.0f);
+            canvas.Translate(info.Width / 2.0f, info.Height / 2.0f);
 
             SKRect bounds = _png.Info.Rect;
 
@@ -259,8 +259,8 @@ namespace VisioForge.Core.UI.MAUI.Skins
 
             float xyRatio = Math.Min(xRatio, yRatio);
 
-            surface.Scale(xyRatio);
-            surface.Translate(-bounds.MidX, -bounds.MidY);
+            canvas.Scale(xyRatio);
+            canvas.Translate(-bounds.MidX, -bounds.MidY);
 
             using (var paint = new SKPaint())
             {
@@ -279,10 +279,10 @@ namespace VisioForge.Core.UI.MAUI.Skins
                                 {
                                     overlayPaint.Color = _skin.ButtonHoverColor.Value;
                                     overlayPaint.BlendMode = SKBlendMode.Darken;
-                                    surface.DrawRect(bounds, overlayPaint);
+                                    canvas.DrawRect(bounds, overlayPaint);
                                 }
                             }
-                            surface.DrawImage(image, new SKPoint(0, 0), sampling, paint);
+                            canvas.DrawImage(image, new SKPoint(0, 0), sampling, paint);
                         }
                         else
                         if (this._state == SkinElementState.Down)
@@ -292,43 +292,43 @@ namespace VisioForge.Core.UI.MAUI.Skins
                                 using (SKPaint overlayPaint = new SKPaint())
                                 {
                                     overlayPaint.Color = _skin.ButtonHoverColor.Value;
-                                    surface.DrawRect(bounds, overlayPaint);
+                                    canvas.DrawRect(bounds, overlayPaint);
                                 }
                             }
 
-                            surface.DrawImage(image, new SKPoint(1, 1), sampling, paint);
-                            surface.DrawImage(image, new SKPoint(2, 2), sampling, paint);
-                            surface.DrawImage(image, new SKPoint(3, 3), sampling, paint);
-                            surface.DrawImage(image, new SKPoint(0, 0), sampling, paint);
+                            canvas.DrawImage(image, new SKPoint(1, 1), sampling, paint);
+                            canvas.DrawImage(image, new SKPoint(2, 2), sampling, paint);
+                            canvas.DrawImage(image, new SKPoint(3, 3), sampling, paint);
+                            canvas.DrawImage(image, new SKPoint(0, 0), sampling, paint);
                         }
                         else
                         if (this._state == SkinElementState.Disabled)
                         {
-                            surface.DrawImage(image, new SKPoint(0, 0), sampling, paint);
+                            canvas.DrawImage(image, new SKPoint(0, 0), sampling, paint);
 
                             using (SKPaint overlayPaint = new SKPaint())
                             {
                                 overlayPaint.Color = new SKColor(0, 0, 0, 127);
-                                surface.DrawRect(bounds, overlayPaint);
+                                canvas.DrawRect(bounds, overlayPaint);
                             }
                         }
                         else
                         {
-                            surface.DrawImage(image, new SKPoint(0, 0), sampling, paint);
+                            canvas.DrawImage(image, new SKPoint(0, 0), sampling, paint);
                         }
                     }
                     else
-                        surface.DrawImage(image, new SKPoint(0, 0), sampling, paint);
+                        canvas.DrawImage(image, new SKPoint(0, 0), sampling, paint);
                 }
             }
         }
 
         private void DrawSVG(SKPaintSurfaceEventArgs args)
         {
-            SKCanvas surface = args.Surface.Canvas;
+            SKCanvas canvas = args.Surface.Canvas;
             SKImageInfo info = args.Info;
 
-            surface.Translate(info.Width / 2.0f, info.Height / 2.0f);
+            canvas.Translate(info.Width / 2.0f, info.Height / 2.0f);
 
             SKRect bounds = _svg.Picture.CullRect;
 
@@ -337,8 +337,8 @@ namespace VisioForge.Core.UI.MAUI.Skins
 
             float xyRatio = Math.Min(xRatio, yRatio);
 
-            surface.Scale(xyRatio);
-            surface.Translate(-bounds.MidX, -bounds.MidY);
+            canvas.Scale(xyRatio);
+            canvas.Translate(-bounds.MidX, -bounds.MidY);
            
                 using (var paint = new SKPaint())
                 {
@@ -352,11 +352,11 @@ namespace VisioForge.Core.UI.MAUI.Skins
                                 {
                                     overlayPaint.Color = this._skin.ButtonHoverColor.Value;
                                     overlayPaint.BlendMode = SKBlendMode.Darken;
-                                    surface.DrawRect(bounds, overlayPaint);
+                                    canvas.DrawRect(bounds, overlayPaint);
                                 }
                             }
 
-                            surface.DrawPicture(_svg.Picture, paint);
+                            canvas.DrawPicture(_svg.Picture, paint);
                         }
                         else
                         if (this._state == SkinElementState.Down)
@@ -366,31 +366,31 @@ namespace VisioForge.Core.UI.MAUI.Skins
                                 using (SKPaint overlayPaint = new SKPaint())
                                 {
                                     overlayPaint.Color = this._skin.ButtonHoverColor.Value;
-                                    surface.DrawRect(bounds, overlayPaint);
+                                    canvas.DrawRect(bounds, overlayPaint);
                                 }
                             }
 
-                            surface.DrawPicture(_svg.Picture, new SKPoint(1,1), paint);
-                            surface.DrawPicture(_svg.Picture, new SKPoint(2,2), paint);
-                            surface.DrawPicture(_svg.Picture, new SKPoint(3,3), paint);
-                            surface.DrawPicture(_svg.Picture, paint);
+                            canvas.DrawPicture(_svg.Picture, new SKPoint(1,1), paint);
+                            canvas.DrawPicture(_svg.Picture, new SKPoint(2,2), paint);
+                            canvas.DrawPicture(_svg.Picture, new SKPoint(3,3), paint);
+                            canvas.DrawPicture(_svg.Picture, paint);
                         }
                         else
                         if (this._state == SkinElementState.Disabled)
                         {
-                            surface.DrawPicture(_svg.Picture, paint);
+                            canvas.DrawPicture(_svg.Picture, paint);
 
                             using (SKPaint overlayPaint = new SKPaint())
                             {
                                 overlayPaint.Color = new SKColor(0, 0, 0, 127);
-                                surface.DrawRect(bounds, overlayPaint);
+                                canvas.DrawRect(bounds, overlayPaint);
                             }
                         }
                         else
-                            surface.DrawPicture(_svg.Picture, paint);
+                            canvas.DrawPicture(_svg.Picture, paint);
                     }
                     else
-                        surface.DrawPicture(_svg.Picture, paint);
+                        canvas.DrawPicture(_svg.Picture, paint);
                 }
             
         }
