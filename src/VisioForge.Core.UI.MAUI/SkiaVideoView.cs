@@ -121,7 +121,7 @@ namespace VisioForge.Core.UI.MAUI
                 {
                 };
 
-                Loaded += VideoView_Loaded;
+                Loaded += SkiaVideoView_Loaded;
             }
             catch (Exception ex)
             {
@@ -136,7 +136,7 @@ namespace VisioForge.Core.UI.MAUI
         /// <summary>
         /// Initializes the handles and sizes.
         /// </summary>
-        private void VideoView_Loaded(object sender, EventArgs e)
+        private void SkiaVideoView_Loaded(object sender, EventArgs e)
         {
             _dispatcherQueue = ((SkiaSharp.Views.Windows.SKXamlCanvas)Handler.PlatformView).DispatcherQueue;
         }
@@ -166,7 +166,7 @@ namespace VisioForge.Core.UI.MAUI
                 if (!drawn)
                 {
                     frameBitmap.GetPixels(out var length);
-                    var dst = length.ToInt32();
+                    var bitmapSize = length.ToInt32();
 
                     // Take the newest queued frame whose size matches the bitmap; the older ones are recycled.
                     byte[] src = null;
@@ -174,7 +174,7 @@ namespace VisioForge.Core.UI.MAUI
                     {
                         if (newVideoFrame.width == frameBitmap.Width
                             && newVideoFrame.height == frameBitmap.Height
-                            && newVideoFrame.data.Length == dst)
+                            && newVideoFrame.data.Length == bitmapSize)
                         {
                             if (src != null)
                                 _freeBuffers.Enqueue(src);
@@ -185,7 +185,7 @@ namespace VisioForge.Core.UI.MAUI
                     }
                     if (src != null)
                     {
-                        Marshal.Copy(src, 0, frameBitmap.GetPixels(), dst);
+                        Marshal.Copy(src, 0, frameBitmap.GetPixels(), bitmapSize);
                         _freeBuffers.Enqueue(src);
                         _frameBitmapStale = false;
                         drawn = true;
@@ -201,7 +201,7 @@ namespace VisioForge.Core.UI.MAUI
                     if (RendererSettings?.Letterbox ?? true)
                     {
                         // Keep the last frame's aspect ratio inside the view instead of streching it to the view
-                        var scale = Math.Min((double)CanvasSize.Width / (double)frameBitmap.Width, (double)CanvasSize.Height / (double)frameBitmap.Height);
+                        var scale = Math.Min((double)CanvasSize.Width / frameBitmap.Width, (double)CanvasSize.Height / frameBitmap.Height);
                         targetWidth = (int)Math.Round(frameBitmap.Width * scale);
                         targetHeight = (int)Math.Round(frameBitmap.Height * scale);
                     }
@@ -510,7 +510,6 @@ namespace VisioForge.Core.UI.MAUI
                 case VideoRendererMode.CustomFrameBuffer:
                     _parent.Video_Renderer.VideoRenderer = VideoRendererMode.CustomFrameBuffer;
                     _parent.OnVideoFrameBufferWPF += Core_OnVideoFrameBufferWPF;
-                    _ = Video_Renderer;
                     break;
                 default:
                     break;
@@ -597,12 +596,12 @@ namespace VisioForge.Core.UI.MAUI
                 if (haveNewest && frameBitmap != null)
                 {
                     frameBitmap.GetPixels(out var length);
-                    var dst = length.ToInt32();
+                    var bitmapSize = length.ToInt32();
                     if (newest.width == frameBitmap.Width
                         && newest.height == frameBitmap.Height
-                        && newest.data.Length == dst)
+                        && newest.data.Length == bitmapSize)
                     {
-                        Marshal.Copy(newest.data, 0, frameBitmap.GetPixels(), dst);
+                        Marshal.Copy(newest.data, 0, frameBitmap.GetPixels(), bitmapSize);
                         _frameBitmapStale = false;
                     }
                     else
@@ -951,20 +950,20 @@ namespace VisioForge.Core.UI.MAUI
             if (brush != null && brush.Color != null)
             {
                 return new SKColor(
-                    (byte)Math.Round((double)(brush.Color.Red * 255f)),
-                    (byte)Math.Round((double)(brush.Color.Green * 255f)),
-                    (byte)Math.Round((double)(brush.Color.Blue * 255f)),
-                    (byte)Math.Round((double)(brush.Color.Alpha * 255f)));
+                    (byte)Math.Round(brush.Color.Red * 255f),
+                    (byte)Math.Round(brush.Color.Green * 255f),
+                    (byte)Math.Round(brush.Color.Blue * 255f),
+                    (byte)Math.Round(brush.Color.Alpha * 255f));
             }
 
             var color = BackgroundColor;
             if (color != null)
             {
                 return new SKColor(
-                    (byte)Math.Round((double)(color.Red * 255f)),
-                    (byte)Math.Round((double)(color.Green * 255f)),
-                    (byte)Math.Round((double)(color.Blue * 255f)),
-                    (byte)Math.Round((double)(color.Alpha * 255f)));
+                    (byte)Math.Round(color.Red * 255f),
+                    (byte)Math.Round(color.Green * 255f),
+                    (byte)Math.Round(color.Blue * 255f),
+                    (byte)Math.Round(color.Alpha * 255f));
             }
 
             return SKColors.Black;
