@@ -169,15 +169,15 @@ public partial class PlayerPage : ContentPage
 
 		int seconds = AppSettings.SeekSeconds;
 		_seekStep = TimeSpan.FromSeconds((long)seconds);
-		btBack10.Source = $"rewind_backward_{seconds}.png";
-		btForward10.Source = $"rewind_forward_{seconds}.png";
+		btSeekBack.Source = $"rewind_backward_{seconds}.png";
+		btSeekForward.Source = $"rewind_forward_{seconds}.png";
 
 		KeyBindings.SetTip(btPrevFile, AppResources.Player_PreviousFile, new[] { KeyAction.PreviousFile });
 		KeyBindings.SetTip(btNextFile, AppResources.Player_NextFile, new[] { KeyAction.NextFile });
 		KeyBindings.SetTip(btPrevFrame, AppResources.Player_PrevFrame, new[] { KeyAction.PreviousFrame });
 		KeyBindings.SetTip(btNextFrame, AppResources.Player_NextFrame, new[] { KeyAction.NextFrame });
-		KeyBindings.SetTip(btBack10, string.Format(CultureInfo.CurrentCulture, AppResources.Player_SeekBack, seconds), new[] { KeyAction.SeekBack });
-		KeyBindings.SetTip(btForward10, string.Format(CultureInfo.CurrentCulture, AppResources.Player_SeekForward, seconds), new[] { KeyAction.SeekForward });
+		KeyBindings.SetTip(btSeekBack, string.Format(CultureInfo.CurrentCulture, AppResources.Player_SeekBack, seconds), new[] { KeyAction.SeekBack });
+		KeyBindings.SetTip(btSeekForward, string.Format(CultureInfo.CurrentCulture, AppResources.Player_SeekForward, seconds), new[] { KeyAction.SeekForward });
 		KeyBindings.SetTip(btSpeed, AppResources.Player_Speed, new[] { KeyAction.Slower, KeyAction.Faster });
 		KeyBindings.SetTip(btSnapshot, AppResources.Player_Snapshot, new[] { KeyAction.Snapshot });
 		KeyBindings.SetTip(btCover, AppResources.Player_Cover, new[] { KeyAction.Cover });
@@ -196,8 +196,8 @@ public partial class PlayerPage : ContentPage
 			Back_Clicked(this, EventArgs.Empty);
 		});
 		PageKeys.OnKey(this, KeyAction.PlayPause, () => Pause_Clicked(this, EventArgs.Empty));
-		PageKeys.OnKey(this, KeyAction.SeekBack, () => Back10_Clicked(this, EventArgs.Empty));
-		PageKeys.OnKey(this, KeyAction.SeekForward, () => Forward10_Clicked(this, EventArgs.Empty));
+		PageKeys.OnKey(this, KeyAction.SeekBack, () => SeekBack_Clicked(this, EventArgs.Empty));
+		PageKeys.OnKey(this, KeyAction.SeekForward, () => SeekForward_Clicked(this, EventArgs.Empty));
 		PageKeys.OnKey(this, KeyAction.PreviousFile, () => MoveTo(-1));
 		PageKeys.OnKey(this, KeyAction.NextFile, () => MoveTo(1));
 		PageKeys.OnKey(this, KeyAction.VolumeUp, () => slVolume.Value = Math.Min(1, slVolume.Value + 0.1));
@@ -318,7 +318,7 @@ public partial class PlayerPage : ContentPage
 				{
 					return;
 				}
-				btPause.IsEnabled = btBack10.IsEnabled = btForward10.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = false;
+				btPause.IsEnabled = btSeekBack.IsEnabled = btSeekForward.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = false;
 				if (_stopping == null && stream.IsCutShort)
 				{
 					_failed = true;
@@ -401,7 +401,7 @@ public partial class PlayerPage : ContentPage
 			}
 		}
 		slSeeking.Maximum = Math.Max(1, (await pipeline.DurationAsync()).TotalMilliseconds);
-		slSeeking.IsEnabled = btPause.IsEnabled = btBack10.IsEnabled = btForward10.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = true;
+		slSeeking.IsEnabled = btPause.IsEnabled = btSeekBack.IsEnabled = btSeekForward.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = true;
 		_tmPosition.Start();
 	}
 
@@ -472,7 +472,7 @@ public partial class PlayerPage : ContentPage
 
 		_switching = true;
 		_moves++;
-		slSeeking.IsEnabled = btPause.IsEnabled = btBack10.IsEnabled = btForward10.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = false;
+		slSeeking.IsEnabled = btPause.IsEnabled = btSeekBack.IsEnabled = btSeekForward.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = false;
 
 		Task slide = Task.CompletedTask;
 		if (HasPicture)
@@ -540,7 +540,7 @@ public partial class PlayerPage : ContentPage
 			imStart.IsVisible = false;
 			return false;
 		}
-		slSeeking.IsEnabled = btPause.IsEnabled = btBack10.IsEnabled = btForward10.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = false;
+		slSeeking.IsEnabled = btPause.IsEnabled = btSeekBack.IsEnabled = btSeekForward.IsEnabled = btPrevFrame.IsEnabled = btNextFrame.IsEnabled = btSpeed.IsEnabled = btSnapshot.IsEnabled = btCover.IsEnabled = false;
 		await RestartAsync(() =>
 		{
 			_index = index;
@@ -727,12 +727,12 @@ public partial class PlayerPage : ContentPage
 		KeyBindings.SetTip(btPause, paused ? AppResources.Player_Play : AppResources.Player_Pause, new[] { KeyAction.PlayPause });
 	}
 
-	private async void Back10_Clicked(object sender, EventArgs e)
+	private async void SeekBack_Clicked(object sender, EventArgs e)
 	{
 		await SeekByAsync(-_seekStep);
 	}
 
-	private async void Forward10_Clicked(object sender, EventArgs e)
+	private async void SeekForward_Clicked(object sender, EventArgs e)
 	{
 		await SeekByAsync(_seekStep);
 	}
@@ -740,7 +740,7 @@ public partial class PlayerPage : ContentPage
 	private async Task SeekByAsync(TimeSpan delta)
 	{
 		MediaBlocksPipeline pipeline = _pipeline;
-		if (!btBack10.IsEnabled || pipeline == null)
+		if (!btSeekBack.IsEnabled || pipeline == null)
 		{
 			return;
 		}
