@@ -168,7 +168,7 @@ public partial class PlayerPage : ContentPage
 		}
 
 		int seconds = AppSettings.SeekSeconds;
-		_seekStep = TimeSpan.FromSeconds((long)seconds);
+		_seekStep = TimeSpan.FromSeconds(seconds);
 		btSeekBack.Source = $"rewind_backward_{seconds}.png";
 		btSeekForward.Source = $"rewind_forward_{seconds}.png";
 
