@@ -15,7 +15,7 @@ public partial class SettingsPage : ContentPage
         InitializeComponent();
         _library = library;
 
-        pnPhone.IsVisible = pnHelp.IsVisible = library is not null;
+        pnSecondPasswordRow.IsVisible = pnHelp.IsVisible = library is not null;
         Loaded += (_, _) =>
         {
             Purchases.Changed -= ShowPurchase;
@@ -78,8 +78,8 @@ public partial class SettingsPage : ContentPage
         swLockOnMinimize.SetValue(SemanticProperties.DescriptionProperty, lbLockOnMinimize.Text);
         pnAutoLock.IsVisible = Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.WinUI
             || Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.MacCatalyst;
-        bxAutoLock.IsVisible = pnPhone.IsVisible && pnAutoLock.IsVisible;
-        bxLockOnMinimize.IsVisible = pnPhone.IsVisible || pnAutoLock.IsVisible;
+        bxAutoLock.IsVisible = pnSecondPasswordRow.IsVisible && pnAutoLock.IsVisible;
+        bxLockOnMinimize.IsVisible = pnSecondPasswordRow.IsVisible || pnAutoLock.IsVisible;
         pnKeyboard.IsVisible = Microsoft.Maui.Devices.DeviceInfo.Idiom == Microsoft.Maui.Devices.DeviceIdiom.Desktop;
 
         foreach (var action in Enum.GetValues<KeyAction>()
