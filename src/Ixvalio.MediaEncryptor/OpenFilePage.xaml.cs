@@ -4,9 +4,7 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
-using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
-using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls.Shapes;
 using System.Security.Cryptography;
 
