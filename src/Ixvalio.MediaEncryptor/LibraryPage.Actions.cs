@@ -42,7 +42,7 @@ public partial class LibraryPage : ContentPage
                         if (current.Kind == MediaKind.Photo)
                         {
                             var photo = new PhotoPage(items, index, _password, _preloads);
-                            photo.Moving += (_, _) => MaybeShowBeast(photo.Move);
+                            photo.Moving += (_, _) => MaybeShowCover(photo.Move);
                             photo.Content.TranslationX = drag * Width;
                             _opening = true;
                             await Navigation.PushModalAsync(photo, swiping);
@@ -56,7 +56,7 @@ public partial class LibraryPage : ContentPage
                         {
                             var player = new PlayerPage(items, index, _password,
                                 inLibrary: !current.ExpiresAt.HasValue, _preloads);
-                            player.Moving += (_, _) => MaybeShowBeast(player.Move);
+                            player.Moving += (_, _) => MaybeShowCover(player.Move);
                             player.Content.TranslationX = drag * Width;
                             _opening = true;
                             await Navigation.PushModalAsync(player, swiping);

@@ -8,7 +8,7 @@ namespace Ixvalio.MediaEncryptor;
 
 public partial class LibraryPage : ContentPage
 {
-    void MaybeShowBeast(int move)
+    void MaybeShowCover(int move)
     {
         bxCover.IsVisible |= move != 0;
         _opening = true;
