@@ -38,7 +38,7 @@ public partial class LibraryPage : ContentPage
         if (choice == AppResources.Library_Decrypt)
             Decrypt_Clicked(standIn, e);
         else if (choice == AppResources.Library_Share)
-            OnSharedQr(standIn, e);
+            Share_Clicked(standIn, e);
         else if (choice == AppResources.Library_MoveToAlbum)
             MoveToAlbum_Clicked(standIn, e);
         else if (choice == AppResources.Library_Delete)

@@ -2,7 +2,7 @@ namespace Ixvalio.MediaEncryptor;
 
 public partial class LibraryPage : ContentPage
 {
-    async void OnSharedQr(object sender, EventArgs e)
+    async void Share_Clicked(object sender, EventArgs e)
     {
         if (Busy) return;
         var card = (sender as BindableObject)?.BindingContext as LibraryCard;
