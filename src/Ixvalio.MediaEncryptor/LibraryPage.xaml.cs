@@ -109,7 +109,7 @@ public partial class LibraryPage : ContentPage
       ShowFree();
       SetItems(items);
       _ = LoadIndexAsync();
-      PageKeys.OnKey(this, KeyAction.Boss, () => { OpenBossAppAsync(); });
+      PageKeys.OnKey(this, KeyAction.Boss, () => { LockNowAsync(); });
       PageKeys.OnEscape(this, () => { HidePanel(); });
       PageKeys.OnSelectAll(this, SelectAll);
       AttachMarquee();
@@ -125,7 +125,7 @@ public partial class LibraryPage : ContentPage
     private void ShowFree() { bdFree.IsVisible = !Purchases.IsPro; }
 
     /// <summary>The lock key: locks at once, as it does on the other pages.</summary>
-    private Task OpenBossAppAsync()
+    private Task LockNowAsync()
     {
       AppLock.Boss(Window);
       return Task.CompletedTask;
@@ -190,10 +190,10 @@ public partial class LibraryPage : ContentPage
       pnAlbums.Children.Clear();
       grAlbumTiles.Children.Clear();
       grAlbumTiles.RowDefinitions.Clear();
-      string[] onePage = [null, .. _index.Names];
-      for (var i = 0; i < onePage.Length; i++)
+      string[] albums = [null, .. _index.Names];
+      for (var i = 0; i < albums.Length; i++)
       {
-        var album = onePage[i];
+        var album = albums[i];
         var current = album == _album;
         var name = album ?? AppResources.Library_AllFiles;
         var count = _cards.Count(card => album == null || _index.AlbumOf(card.Item.Path) == album).ToString(System.Globalization.CultureInfo.CurrentCulture);
@@ -210,12 +210,12 @@ public partial class LibraryPage : ContentPage
         var row = new Border { Content = rows, StrokeThickness = 0,
           StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 10 },
           BackgroundColor = current ? Res("Selected") : Colors.Transparent };
-        pnAlbums.Children.Add(Tappable(row, info, () => { SwitchPage(AlbumsPage, album); }, radius: 10));
+        pnAlbums.Children.Add(Tappable(row, info, () => { SwitchPage(ShowAlbum, album); }, radius: 10));
         if (_phone) AddAlbumTile(i, Tappable(new VerticalStackLayout { Spacing = 4,
           Children = { AlbumCover(album, -1, 14), new Label { Text = name, FontSize = 15,
             FontFamily = "OpenSansSemibold", TextColor = Res("TextPrimary"), LineBreakMode = LineBreakMode.TailTruncation },
             new Label { Text = count, FontSize = 12, TextColor = Res("TextMuted") } } }, info,
-          () => { SwitchPage(AlbumsPage, album); }));
+          () => { SwitchPage(ShowAlbum, album); }));
       }
       if (_phone)
       {
@@ -225,7 +225,7 @@ public partial class LibraryPage : ContentPage
             new Label { Text = AppResources.Library_NewAlbum, FontSize = 14, TextColor = Res("TextMuted"),
               HorizontalOptions = LayoutOptions.Center } }
         };
-        AddAlbumTile(onePage.Length, Tappable(new Border
+        AddAlbumTile(albums.Length, Tappable(new Border
         {
           Content = plus,
           HeightRequest = 165,
@@ -247,7 +247,7 @@ public partial class LibraryPage : ContentPage
     }
 
     /// <summary>Shows an album's cards; <c>null</c> is all files.</summary>
-    private void AlbumsPage(string album)
+    private void ShowAlbum(string album)
     {
       _album = album;
       ShowAlbums();
