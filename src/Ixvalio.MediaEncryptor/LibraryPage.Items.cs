@@ -16,7 +16,7 @@ public partial class LibraryPage : ContentPage
 {
 	private async void NewAlbum_Clicked(object sender, EventArgs e)
 	{
-		string text;
+		string name;
 		if (!Busy)
 		{
 			if (!_indexReady)
@@ -27,8 +27,8 @@ public partial class LibraryPage : ContentPage
 					return;
 				}
 			}
-			text = (await this.AskAsync(DisplayPromptAsync(AppResources.Library_NewAlbum, AppResources.Library_AlbumName, AppResources.Library_AlbumCreate, AppResources.Library_AlbumCancel, null, 60, null, "")))?.Trim();
-			if (text != null && text != AppResources.Library_NoAlbum && text != AppResources.Library_AlbumCancel && text != AppResources.Library_AllFiles && text != AppResources.Library_NewAlbum && text != AppResources.Library_SecondPassword && !Busy && _indexReady && base.Window?.Page == this && _index.Add(text))
+			name = (await this.AskAsync(DisplayPromptAsync(AppResources.Library_NewAlbum, AppResources.Library_AlbumName, AppResources.Library_AlbumCreate, AppResources.Library_AlbumCancel, null, 60, null, "")))?.Trim();
+			if (name != null && name != AppResources.Library_NoAlbum && name != AppResources.Library_AlbumCancel && name != AppResources.Library_AllFiles && name != AppResources.Library_NewAlbum && name != AppResources.Library_SecondPassword && !Busy && _indexReady && base.Window?.Page == this && _index.Add(name))
 			{
 				await SaveIndexAsync();
 			}
@@ -134,7 +134,7 @@ public partial class LibraryPage : ContentPage
 
 	private void BuildCards()
 	{
-		_cards = _items.Where((LibraryItem item) => item.Info != (MediaInfo)null || item.Damaged).Select((LibraryItem item) => new LibraryCard(item, _index.CoverOf(item.Path))
+		_cards = _items.Where((LibraryItem item) => item.Info != null || item.Damaged).Select((LibraryItem item) => new LibraryCard(item, _index.CoverOf(item.Path))
 		{
 			IsSelected = _selected.Contains(item.Path)
 		}).ToList();
@@ -159,28 +159,20 @@ public partial class LibraryPage : ContentPage
 			enumerable = enumerable.OrderByDescending((LibraryCard card) => card.Item.Size);
 			break;
 		default:
-		{
-			IEnumerable<LibraryCard> enumerable2 = enumerable;
-			Func<LibraryCard, DateTimeOffset> keySelector = delegate(LibraryCard card)
-			{
-				DateTimeOffset? encryptedAt = card.Item.Info?.EncryptedAt;
-				return encryptedAt.HasValue ? encryptedAt.GetValueOrDefault() : DateTimeOffset.MinValue;
-			};
-			enumerable = enumerable2.OrderByDescending(keySelector);
+			enumerable = enumerable.OrderByDescending((LibraryCard card) => card.Item.Info?.EncryptedAt ?? DateTimeOffset.MinValue);
 			break;
 		}
-		}
-		List<LibraryCard> scan = enumerable.ToList();
-		cvCards.ItemsSource = scan;
-		svEmpty.IsVisible = scan.Count == 0;
+		List<LibraryCard> shown = enumerable.ToList();
+		cvCards.ItemsSource = shown;
+		svEmpty.IsVisible = shown.Count == 0;
 		lbEmpty.Text = ((_cards.Count == 0) ? AppResources.Empty_Title : ((_album != null && !_cards.Any((LibraryCard card) => _index.AlbumOf(card.Item.Path) == _album)) ? AppResources.Library_AlbumEmpty : AppResources.Library_NoMatches));
 		pnSteps.IsVisible = _cards.Count == 0;
-		HashSet<string> shownPaths = scan.Select((LibraryCard card) => card.Item.Path).ToHashSet();
-		foreach (LibraryCard card3 in from card in _cards
+		HashSet<string> shownPaths = shown.Select((LibraryCard card) => card.Item.Path).ToHashSet();
+		foreach (LibraryCard hidden in from card in _cards
 			where card.IsSelected && !shownPaths.Contains(card.Item.Path)
 			select card)
 		{
-			card3.IsSelected = false;
+			hidden.IsSelected = false;
 		}
 		_selected.IntersectWith(shownPaths);
 		ShowSelection();
@@ -194,13 +186,11 @@ public partial class LibraryPage : ContentPage
 		};
 		for (int i = 0; i < array.Length; i++)
 		{
-			(Button, MediaKind?) tuple = array[i];
-			Button item = tuple.Item1;
-			MediaKind? item2 = tuple.Item2;
-			bool flag = item2.Equals(_kind);
-			item.BackgroundColor = (flag ? (Color)Microsoft.Maui.Controls.Application.Current.Resources["Primary"] : Colors.Transparent);
-			item.TextColor = (Color)Microsoft.Maui.Controls.Application.Current.Resources[flag ? "OnPrimary" : "TextPrimary"];
-			item.BorderColor = (Color)Microsoft.Maui.Controls.Application.Current.Resources[flag ? "Primary" : "Outline"];
+			var (button, kind) = array[i];
+			bool selected = kind.Equals(_kind);
+			button.BackgroundColor = (selected ? Res("Primary") : Colors.Transparent);
+			button.TextColor = Res(selected ? "OnPrimary" : "TextPrimary");
+			button.BorderColor = Res(selected ? "Primary" : "Outline");
 		}
 		if (_phone)
 		{
@@ -222,10 +212,10 @@ public partial class LibraryPage : ContentPage
 
 	private static string Count(List<LibraryCard> cards, MediaKind? kind, string one, string many)
 	{
-		int num = cards.Count((LibraryCard card) => card.Kind == kind);
-		if (num != 0)
+		int count = cards.Count((LibraryCard card) => card.Kind == kind);
+		if (count != 0)
 		{
-			return string.Format(CultureInfo.CurrentCulture, (num == 1) ? one : many, num);
+			return string.Format(CultureInfo.CurrentCulture, (count == 1) ? one : many, count);
 		}
 		return string.Empty;
 	}
@@ -250,8 +240,7 @@ public partial class LibraryPage : ContentPage
 	{
 		if (!Busy)
 		{
-			IEnumerable<FileResult> enumerable = await FilePicker.Default.PickMultipleAsync((PickOptions?)null);
-			List<string> files = enumerable?.OfType<FileResult>().Select((FileResult file) => file.FullPath).ToList();
+			List<string> files = (await FilePicker.Default.PickMultipleAsync())?.OfType<FileResult>().Select((FileResult file) => file.FullPath).ToList();
 			await AddFilesAsync(files ?? new List<string>());
 		}
 	}
@@ -265,10 +254,10 @@ public partial class LibraryPage : ContentPage
 	{
 		try
 		{
-			List<string> list = _items.Where((LibraryItem item) => item.Info != (MediaInfo)null && written.Contains(item.Path)).Select((LibraryItem item) => item.Path).ToList();
-			if (album != null && list.Count > 0 && !Busy && _indexReady && base.Window?.Page == this && _index.Names.Contains(album))
+			List<string> paths = _items.Where((LibraryItem item) => item.Info != null && written.Contains(item.Path)).Select((LibraryItem item) => item.Path).ToList();
+			if (album != null && paths.Count > 0 && !Busy && _indexReady && base.Window?.Page == this && _index.Names.Contains(album))
 			{
-				foreach (string path in list)
+				foreach (string path in paths)
 				{
 					_index.Move(path, album);
 				}
@@ -286,7 +275,7 @@ public partial class LibraryPage : ContentPage
 	{
 		using (FileStream input = File.OpenRead(path))
 		{
-			byte[] buffer = new byte[76];
+			byte[] buffer = new byte[MediaFileEncryptor.HeaderSize];
 			return MediaFileEncryptor.IsEncryptedStart(buffer.AsSpan(0, input.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false)));
 		}
 	}
@@ -297,17 +286,17 @@ public partial class LibraryPage : ContentPage
 		string error = null;
 		await Task.Run(delegate
 		{
-			foreach (string item2 in paths)
+			foreach (string source in paths)
 			{
-				string item = Path.Combine(_folder, Path.ChangeExtension(Path.GetFileName(item2), ".lenc"));
-				if (File.Exists(item))
+				string target = Path.Combine(_folder, Path.ChangeExtension(Path.GetFileName(source), ".lenc"));
+				if (File.Exists(target))
 				{
 					continue;
 				}
-				string part = item + ".part";
+				string part = target + ".part";
 				try
 				{
-					if (!IsIxvalio(item2))
+					if (!IsIxvalio(source))
 					{
 						if (error == null)
 						{
@@ -315,9 +304,9 @@ public partial class LibraryPage : ContentPage
 						}
 						continue;
 					}
-					File.Copy(item2, part, true);
-					File.Move(part, item);
-					written.Add(item);
+					File.Copy(source, part, true);
+					File.Move(part, target);
+					written.Add(target);
 					added++;
 				}
 				catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -346,8 +335,7 @@ public partial class LibraryPage : ContentPage
 	{
 		try
 		{
-			List<LibraryItem> list = await Task.Run(() => MediaLibrary.Scan(_folder, _password, out int unreadable));
-			SetItems(list);
+			SetItems(await Task.Run(() => MediaLibrary.Scan(_folder, _password, out _)));
 		}
 		catch (Exception ex)
 		{
@@ -360,12 +348,10 @@ public partial class LibraryPage : ContentPage
 	{
 		if (!Busy && base.Navigation.ModalStack.Count <= 0 && sender is BindableObject { BindingContext: LibraryCard card })
 		{
-			(bool control, bool shift) tuple = HeldKeys(sender);
-			bool item = tuple.control;
-			bool item2 = tuple.shift;
-			if (_selecting || item || item2)
+			var (control, shift) = HeldKeys(sender);
+			if (_selecting || control || shift)
 			{
-				Pick(card, item2);
+				Pick(card, shift);
 			}
 			else
 			{
