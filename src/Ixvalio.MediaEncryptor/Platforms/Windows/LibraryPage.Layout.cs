@@ -70,18 +70,18 @@ edSearch.IsVisible = true;
 Dispatcher.Dispatch(() => edSearch.Focus());
 };
 
-((VisualElement)edSearch).Unfocused += (_, _) => ShowTab();
+edSearch.Unfocused += (_, _) => ShowTab();
 
 lbTitle.LineBreakMode = LineBreakMode.TailTruncation;
 lbTitle.MaxLines = 1;
 
 edSearch.IsVisible = false;
 
-((VisualElement)pkSort).WidthRequest = edSearch.WidthRequest = -1;
+pkSort.WidthRequest = edSearch.WidthRequest = -1;
 
-((View)pkSort).HorizontalOptions = LayoutOptions.End;
+pkSort.HorizontalOptions = LayoutOptions.End;
 
-((View)btLock).VerticalOptions = ((View)_searchButton).VerticalOptions = LayoutOptions.Center;
+btLock.VerticalOptions = _searchButton.VerticalOptions = LayoutOptions.Center;
 
 SemanticProperties.SetDescription(btLock, AppResources.Library_Lock);
 
@@ -96,7 +96,7 @@ btSelect.Padding = new Thickness(8, 0);
 
 btSelect.TextColor = Res("Primary");
 
-((View)btSelect).VerticalOptions = LayoutOptions.Center;
+btSelect.VerticalOptions = LayoutOptions.Center;
 
 var titleBar = new Grid
 
@@ -136,7 +136,7 @@ BorderWidth = 1,
 
 };
 
-((View)_sortButton).VerticalOptions = LayoutOptions.Center;
+_sortButton.VerticalOptions = LayoutOptions.Center;
 
 SemanticProperties.SetDescription(_sortButton, AppResources.Library_Sort);
 
@@ -178,8 +178,8 @@ grMain.Add(filters, 0, row: 1);
 // On phones the artwork fills the whole width.
 
 cvCards.ItemTemplate = (DataTemplate)Resources["PhoneTile"];
-((View)cvCards).Margin = new Thickness(-16, 0);
-((View)svAlbums).Margin = new Thickness(-16, 0);
+cvCards.Margin = new Thickness(-16, 0);
+svAlbums.Margin = new Thickness(-16, 0);
 grAlbumTiles.Padding = new Thickness(16, 0, 16, 16);
 
 glCards.VerticalItemSpacing = glCards.HorizontalItemSpacing = 3;
@@ -191,11 +191,11 @@ glCards.VerticalItemSpacing = glCards.HorizontalItemSpacing = 3;
 var footer = new BoxView { HeightRequest = 84, Color = Colors.Transparent };
 cvCards.Footer = footer;
 
-((VisualElement)btEncrypt).SizeChanged += (_, _) =>
+btEncrypt.SizeChanged += (_, _) =>
 
 {
 
-var height = Math.Max(84, btEncrypt.Height + ((View)btEncrypt).Margin.Bottom + 16);
+var height = Math.Max(84, btEncrypt.Height + btEncrypt.Margin.Bottom + 16);
 
 if (footer.HeightRequest != height)
 
@@ -222,11 +222,11 @@ btEncrypt.CornerRadius = 26;
 
 btEncrypt.Padding = new Thickness(16, 0, 20, 0);
 
-((View)btEncrypt).HorizontalOptions = LayoutOptions.End;
+btEncrypt.HorizontalOptions = LayoutOptions.End;
 
-((View)btEncrypt).VerticalOptions = LayoutOptions.End;
+btEncrypt.VerticalOptions = LayoutOptions.End;
 
-((View)btEncrypt).Margin = new Thickness(0, 0, 0, 16);
+btEncrypt.Margin = new Thickness(0, 0, 0, 16);
 
 grMain.Add(btEncrypt, 0, row: 3);
 
@@ -328,14 +328,14 @@ grMain.RowSpacing = _albumsShown && !lbStatus.IsVisible && !pbProgress.IsVisible
 
 // Search, sort, the folder filters and the encrypt button belong to library mode, as on Android.
 
-((VisualElement)_searchButton).IsVisible =
-((VisualElement)_sortButton).IsVisible =
-((VisualElement)pnFilters).IsVisible = !_albumsShown;
+_searchButton.IsVisible =
+_sortButton.IsVisible =
+pnFilters.IsVisible = !_albumsShown;
 
-((VisualElement)btEncrypt).IsVisible = !_albumsShown && !pnSteps.IsVisible && !_selecting;
+btEncrypt.IsVisible = !_albumsShown && !pnSteps.IsVisible && !_selecting;
 
 ShowSelectionBar();
-((VisualElement)edSearch).IsVisible = !_albumsShown && (edSearch.IsFocused || !string.IsNullOrEmpty(edSearch.Text));
+edSearch.IsVisible = !_albumsShown && (edSearch.IsFocused || !string.IsNullOrEmpty(edSearch.Text));
 
 // The selected tab shows its filled icon in the accent colour.
 
@@ -352,7 +352,7 @@ label.TextColor = selected ? Res("Primary") : Res("TextMuted");
 label.FontFamily = selected ? "OpenSansSemibold" : null;
 }
 
-((VisualElement)_albumsTab.Item1).Opacity = ((VisualElement)_albumsTab.Item2).Opacity = _busy && !_albumsShown ? 0.4 : 1;
+_albumsTab.Item1.Opacity = _albumsTab.Item2.Opacity = _busy && !_albumsShown ? 0.4 : 1;
 
 }
 
@@ -453,7 +453,7 @@ if (!_dragging)
 
 if (!point.Properties.IsLeftButtonPressed) { _dragFrom = null; return; }
 
-if (Math.Abs(at.X - origin.X) < 6 && Math.Abs(at.Y - origin.Y) < 6) return;
+if (Math.Abs(at.X - origin.X) < DragStart && Math.Abs(at.Y - origin.Y) < DragStart) return;
 
 _dragging = true;
 
@@ -480,7 +480,7 @@ var selection = new HashSet<string>(_dragKept);
 
 foreach (var view in _cardViews)
 
-if (view.BindingContext is LibraryCard card && ((IElementHandler)view.Handler)?.PlatformView is FrameworkElement element && element.XamlRoot is not null)
+if (view.BindingContext is LibraryCard card && view.Handler?.PlatformView is FrameworkElement element && element.XamlRoot is not null)
 
 {
 
