@@ -309,11 +309,11 @@ public partial class LibraryPage : ContentPage
                     saved = path;
                     done++;
                 }
-                catch (Exception error2)
+                catch (Exception failure)
                 {
-                    Telemetry.Error(error2, "decrypt");
+                    Telemetry.Error(failure, "decrypt");
                     error ??= string.Format(CultureInfo.CurrentCulture, AppResources.Library_DecryptFailed,
-                        info.OriginalFileName, LibraryCard.Describe(error2));
+                        info.OriginalFileName, LibraryCard.Describe(failure));
                 }
             }
         }
