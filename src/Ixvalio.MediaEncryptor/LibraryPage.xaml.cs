@@ -57,7 +57,7 @@ public partial class LibraryPage : ContentPage
     private HashSet<string> _rangeKept = [];
     private string _anchor;
 
-    /// <summary>Whether a move asks before it is made.</summary>
+    /// <summary>Whether a dialog is waiting for an answer.</summary>
     private bool _asking;
     private Button _sortButton;
 
