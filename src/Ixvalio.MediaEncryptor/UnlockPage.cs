@@ -148,10 +148,10 @@ public partial class UnlockPage : ContentPage
 
         var password = new LibraryPassword(text);
         List<LibraryItem> items;
-        int fallen;
+        int unreadable;
         try
         {
-            (items, fallen) = await Task.Run(() =>
+            (items, unreadable) = await Task.Run(() =>
                 (MediaLibrary.Scan(_folder, password, out var n), n));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -168,7 +168,7 @@ public partial class UnlockPage : ContentPage
         // Для второй библиотеки вердикт не выносят.
         var verdict = _second
             ? UnlockVerdict.Open
-            : MediaLibrary.Judge(items, fallen, _hadFiles);
+            : MediaLibrary.Judge(items, unreadable, _hadFiles);
 
         if (verdict == UnlockVerdict.Emptied || (verdict != UnlockVerdict.Open && _firstRun))
         {
