@@ -127,7 +127,7 @@ public partial class PhotoPage : ContentPage
     }
 
     /// <summary>The photo on screen is the one that counts - it is shown once decrypted.</summary>
-    async Task ShowShownAsync()
+    async Task ShowCurrentAsync()
     {
         var index = _index;
         var path = _files[index].Path;
@@ -188,7 +188,7 @@ public partial class PhotoPage : ContentPage
         _started = true;
         if (Content.TranslationX != 0)
             _ = Content.TranslateToAsync(0, 0, 160, Easing.CubicOut);
-        await ShowShownAsync();
+        await ShowCurrentAsync();
     }
 
     async void Back_Clicked(object sender, EventArgs e)
@@ -236,7 +236,7 @@ public partial class PhotoPage : ContentPage
         _views = step > 0 ? [views[1], views[2], views[0]] : [views[2], views[0], views[1]];
         _sliding = false;
         ShowFile();
-        await ShowShownAsync();
+        await ShowCurrentAsync();
     }
 
     void PrevFile_Clicked(object sender, EventArgs e) => MoveTo(-1);
