@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Globalization;
 using Ixvalio.MediaEncryptor.Core;
 using Ixvalio.MediaEncryptor.Resources.Strings;
@@ -94,7 +93,7 @@ public partial class SharePage : ContentPage
     private async void Close_Clicked(object? sender, EventArgs e)
     {
         await CancelAsync();
-        if (Navigation.ModalStack.LastOrDefault() == (Page)this)
+        if (Navigation.ModalStack.LastOrDefault() == this)
             await Navigation.PopModalAsync();
     }
 
