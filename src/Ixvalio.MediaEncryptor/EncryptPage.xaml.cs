@@ -50,10 +50,9 @@ public partial class EncryptPage
         lbTitle.Text = _rows.Count == 1 ? Str.Encrypt_TitleOne : string.Format(CultureInfo.CurrentCulture, Str.Encrypt_TitleMany, _rows.Count);
         if (_rows.Any(row => IsPickerCopy(row.Path)))
         {
-            var delete = false;
             grWipe.IsVisible = false;
-            grDelete.IsVisible = delete;
-            lbDeleteInGallery.IsVisible = !delete;
+            grDelete.IsVisible = false;
+            lbDeleteInGallery.IsVisible = true;
         }
         if (grDelete.IsVisible)
         {
