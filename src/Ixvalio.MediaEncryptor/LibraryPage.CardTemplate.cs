@@ -1,11 +1,7 @@
-using System.ComponentModel;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Ixvalio.MediaEncryptor.Core;
 using Ixvalio.MediaEncryptor.Resources.Strings;
-using VisioForge.Core.Types.Events;
-using VisioForge.Core.VideoEdit;
-using VisioForge.Core.VideoThumbnailer;
 
 namespace Ixvalio.MediaEncryptor;
 
