@@ -110,7 +110,7 @@ public partial class LibraryPage : ContentPage
       SetItems(items);
       _ = LoadIndexAsync();
       PageKeys.OnKey(this, KeyAction.Boss, () => { LockNowAsync(); });
-      PageKeys.OnEscape(this, () => { HidePanel(); });
+      PageKeys.OnEscape(this, () => { EscapePressed(); });
       PageKeys.OnSelectAll(this, SelectAll);
       AttachMarquee();
       Loaded += (_, _) => { Purchases.Changed += ShowFree; ShowFree(); if (LibraryFolder.IsDesktop) DesktopFeatures.AttachDrop(this, AddFilesAsync); };
@@ -132,7 +132,7 @@ public partial class LibraryPage : ContentPage
     }
 
     /// <summary>Escape: leaves the selection or the albums page, else closes the search.</summary>
-    private void HidePanel()
+    private void EscapePressed()
     {
       if (_selecting || _albumsShown) OnBackButtonPressed();
       else { edSearch.Text = string.Empty; edSearch.Unfocus(); }
