@@ -146,23 +146,23 @@ public partial class LibraryPage : ContentPage
 	private void ShowCards()
 	{
 		string search = edSearch.Text?.Trim() ?? string.Empty;
-		IEnumerable<LibraryCard> enumerable = _cards.Where((LibraryCard card) => (!_kind.HasValue || card.Kind == _kind) && card.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase) && (_album == null || _index.AlbumOf(card.Item.Path) == _album));
+		IEnumerable<LibraryCard> matches = _cards.Where((LibraryCard card) => (!_kind.HasValue || card.Kind == _kind) && card.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase) && (_album == null || _index.AlbumOf(card.Item.Path) == _album));
 		switch (pkSort.SelectedIndex)
 		{
 		case 1:
-			enumerable = enumerable.OrderBy((LibraryCard card) => card.Name, StringComparer.CurrentCultureIgnoreCase);
+			matches = matches.OrderBy((LibraryCard card) => card.Name, StringComparer.CurrentCultureIgnoreCase);
 			break;
 		case 2:
-			enumerable = enumerable.OrderByDescending((LibraryCard card) => card.Item.Info?.Duration ?? TimeSpan.Zero);
+			matches = matches.OrderByDescending((LibraryCard card) => card.Item.Info?.Duration ?? TimeSpan.Zero);
 			break;
 		case 3:
-			enumerable = enumerable.OrderByDescending((LibraryCard card) => card.Item.Size);
+			matches = matches.OrderByDescending((LibraryCard card) => card.Item.Size);
 			break;
 		default:
-			enumerable = enumerable.OrderByDescending((LibraryCard card) => card.Item.Info?.EncryptedAt ?? DateTimeOffset.MinValue);
+			matches = matches.OrderByDescending((LibraryCard card) => card.Item.Info?.EncryptedAt ?? DateTimeOffset.MinValue);
 			break;
 		}
-		List<LibraryCard> shown = enumerable.ToList();
+		List<LibraryCard> shown = matches.ToList();
 		cvCards.ItemsSource = shown;
 		svEmpty.IsVisible = shown.Count == 0;
 		lbEmpty.Text = ((_cards.Count == 0) ? AppResources.Empty_Title : ((_album != null && !_cards.Any((LibraryCard card) => _index.AlbumOf(card.Item.Path) == _album)) ? AppResources.Library_AlbumEmpty : AppResources.Library_NoMatches));
