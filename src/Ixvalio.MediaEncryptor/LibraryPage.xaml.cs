@@ -100,7 +100,7 @@ public partial class LibraryPage : ContentPage
       }
       _folder = folder;
       _password = password;
-      lbTitle.Text = lbFolderName.Text = LibraryFolder.IsDesktop ? Path.GetFileName(folder) : AppResources.Library_Title;
+      lbTitle.Text = lbFolderName.Text = LibraryFolder.IsDesktop ? LibraryFolder.NameOf(folder) : AppResources.Library_Title;
       lbFolderPath.Text = folder;
       pkSort.ItemsSource = new[] { AppResources.Library_SortNewest, AppResources.Library_SortName, AppResources.Library_SortDuration, AppResources.Library_SortSize };
       pkSort.SelectedIndex = 0;

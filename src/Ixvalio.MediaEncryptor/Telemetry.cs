@@ -296,7 +296,7 @@ public static class Telemetry
             json.WriteString("eventName", name);
 
             json.WriteStartObject("systemProps");
-            json.WriteBoolean("isDebug", false);
+            json.WriteBoolean("isDebug", Build == "debug");
             json.WriteString("osName", _os);
             json.WriteString("osVersion", _osVersion);
             json.WriteString("locale", System.Globalization.CultureInfo.CurrentUICulture.Name);
