@@ -645,6 +645,8 @@ public class VideoView : IDisposable, INotifyPropertyChanged, IVideoView, IVideo
     {
         _frameStopped = true;
         DrainQueue();
+        _frameKept = false;
+        _tempFrame = null;
         InvalidateIntl();
     }
 
