@@ -42,7 +42,8 @@ namespace VisioForge.Core.UI.MAUI
             set
             {
                 _assetName = value;
-                Task.Run(async () => await LoadAsync(_assetName));
+                Task.Run(async () => await LoadAsync(_assetName))
+                    .ContinueWith(t => System.Diagnostics.Trace.TraceError($"SVGButton.LoadAsync failed: {t.Exception}"), TaskContinuationOptions.OnlyOnFaulted);
                 OnPropertyChanged("AssetName");
             }
         }
@@ -78,9 +79,12 @@ namespace VisioForge.Core.UI.MAUI
             using (var stream = await FileSystem.OpenAppPackageFileAsync(name))
             {
                 SKSvg svg = new SKSvg();
-                _svg = svg;
                 svg.Load(stream);
+                // the replaced picture may still be drawn: dispose it on the UI thread
+                var previous = Interlocked.Exchange(ref _svg, svg);
                 _svgLoaded = true;
+                if (previous != null)
+                    MainThread.BeginInvokeOnMainThread(previous.Dispose);
             }
 
             MainThread.BeginInvokeOnMainThread(InvalidateSurface);

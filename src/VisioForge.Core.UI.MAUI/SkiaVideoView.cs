@@ -269,8 +269,12 @@ namespace VisioForge.Core.UI.MAUI
 
                 InvalidateSurface();
             }
-            catch
+            catch (Exception ex)
             {
+                if (Context != null)
+                    Context.Error(nameof(SkiaVideoView), nameof(NewFrameDelegateMethod), "NewFrameDelegateMethod failed", ex);
+                else
+                    System.Diagnostics.Trace.TraceError($"SkiaVideoView.NewFrameDelegateMethod failed: {ex}");
             }
         }
 
@@ -307,7 +311,10 @@ namespace VisioForge.Core.UI.MAUI
                 {
                     _parent.OnError -= _core_OnError;
                     _parent.OnStop -= _core_OnStop;
+                    _parent.OnVideoFrameBufferWPF -= Core_OnVideoFrameBufferWPF;
                 }
+                _frameBitmap?.Dispose();
+                _frameBitmap = null;
             }
             catch (Exception ex)
             {
@@ -425,7 +432,7 @@ namespace VisioForge.Core.UI.MAUI
             using var done = new System.Threading.ManualResetEventSlim(false);
             Exception captured = null;
 
-            queue.TryEnqueue(() =>
+            if (!queue.TryEnqueue(() =>
             {
                 try
                 {
@@ -439,7 +446,8 @@ namespace VisioForge.Core.UI.MAUI
                 {
                     done.Set();
                 }
-            });
+            }))
+                return;
 
             done.Wait();
 

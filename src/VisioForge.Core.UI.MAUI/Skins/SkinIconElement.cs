@@ -207,6 +207,7 @@ namespace VisioForge.Core.UI.MAUI.Skins
             // SVG if needed
             if (el.IsSVG)
             {
+                _svg?.Dispose();
                 _svg = null;
                 var svg = new SKSvg();
                 MemoryStream stream = new MemoryStream(data);
@@ -221,6 +222,7 @@ namespace VisioForge.Core.UI.MAUI.Skins
             {
                 _png?.Dispose();
                 _png = SKBitmap.Decode(data);
+                _svg?.Dispose();
                 _svg = null;
             }
 
@@ -414,6 +416,7 @@ namespace VisioForge.Core.UI.MAUI.Skins
                     this._png?.Dispose();
                     this._png = null;
 
+                    this._svg?.Dispose();
                     this._svg = null;
 
                     this.PaintSurface -= this.CanvasViewOnPaintSurface;

@@ -20,7 +20,7 @@ public partial class SkinPlayerControls : IDisposable
     public static readonly BindableProperty SkinNameProperty = BindableProperty.Create(
         nameof(SkinName),
         typeof(string),
-        typeof(SkinIconElement),
+        typeof(SkinPlayerControls),
         null,
         BindingMode.OneWay,
         propertyChanged: SkinNamePropertyChanged);
